@@ -1,0 +1,5 @@
+namespace EmailJanitor.Desktop.ViewModels;
+
+public sealed record OrganizationDestinationStatisticViewModel(
+    string Destination,
+    long Count);

@@ -1,0 +1,7 @@
+namespace EmailJanitor.Abstractions;
+
+public enum OrganizationRecommendationKind
+{
+    Organize,
+    Trash
+}

@@ -1,0 +1,9 @@
+namespace EmailJanitor.Abstractions;
+
+public enum OrganizationFolderDeletionStatus
+{
+    Deleted,
+    NotFound,
+    NotEmpty,
+    Blocked
+}

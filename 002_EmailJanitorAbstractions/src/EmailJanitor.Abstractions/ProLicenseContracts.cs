@@ -1,0 +1,12 @@
+namespace EmailJanitor.Abstractions;
+
+public enum ProLicenseFailureKind
+{
+    None,
+    Missing,
+    InvalidRegistration,
+    Revoked,
+    MachineBindingMismatch,
+    ActivationDataInvalid,
+    IntegrityCheckFailed
+}
