@@ -29,3 +29,5 @@ public interface IEmailOAuthTokenProvider
 
     Task RemoveAccountAsync(EmailOAuthProvider provider, string emailAddress, CancellationToken cancellationToken);
 }
+
+public sealed record OAuthAccessToken(string AccessToken, DateTimeOffset ExpiresAtUtc);

@@ -30,3 +30,8 @@ public interface IOrganizationSupplementalService
 {
     Task<OrganizationSpamPlan> PrepareSpamTrashAsync(OrganizationScanOptions options, CancellationToken cancellationToken);
 }
+public sealed record OrganizationSpamPlan(
+    Guid PlanId,
+    string FolderFullName,
+    uint UidValidity,
+    IReadOnlyList<OrganizationCandidate> Candidates);

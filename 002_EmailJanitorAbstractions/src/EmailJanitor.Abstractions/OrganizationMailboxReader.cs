@@ -16,3 +16,47 @@ public interface IOrganizationMailboxReader
         uint messageUid,
         CancellationToken cancellationToken);
 }
+
+public sealed record OrganizationMailboxFolder(
+    string FolderId,
+    string DisplayName,
+    int MessageCount,
+    int UnreadCount,
+    bool IsInbox)
+{
+    public bool IsValid => !string.IsNullOrWhiteSpace(FolderId)
+                           && !string.IsNullOrWhiteSpace(DisplayName)
+                           && MessageCount >= 0
+                           && UnreadCount >= 0
+                           && UnreadCount <= MessageCount;
+}
+
+public sealed record OrganizationMailboxMessage(
+    uint MessageUid,
+    string SenderName,
+    string SenderAddress,
+    string Subject,
+    DateTimeOffset? ReceivedAt,
+    bool IsRead)
+{
+    public bool IsValid => MessageUid > 0 && !string.IsNullOrWhiteSpace(SenderName);
+}
+
+public sealed record OrganizationMailboxPage(
+    OrganizationMailboxFolder Folder,
+    IReadOnlyList<OrganizationMailboxMessage> Messages,
+    int Offset,
+    int NextOffset)
+{
+    public bool IsValid => Folder.IsValid
+                           && Messages.All(message => message.IsValid)
+                           && Offset >= 0
+                           && NextOffset >= Offset
+                           && NextOffset <= Folder.MessageCount;
+}
+
+public sealed record OrganizationMessagePreview(
+    string FolderFullName,
+    uint UidValidity,
+    uint MessageUid,
+    string BodyText);

@@ -37,7 +37,8 @@ namespace EmailJanitor.Abstractions
                 SenderAddress,
                 Subject,
                 ReceivedAt,
-                ProFolder.Archive);
+                ProFolder.Archive,
+                wasContactProtected: false);
         }
     }
 }
