@@ -233,11 +233,11 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         ? "Preparing"
         : $"{Math.Min(OperationProgressCompleted, OperationProgressTotal):N0} of {OperationProgressTotal:N0}";
 
-    public string ProgressHeading => ScanPhase == BasicScanPhase.ProtectedAddresses
+    public string ProgressHeading => ScanPhase == BasicScanPhase.SenderProtection
         ? "Building sender protection"
         : "Checking your inbox";
 
-    public string PhasePosition => ScanPhase == BasicScanPhase.ProtectedAddresses
+    public string PhasePosition => ScanPhase == BasicScanPhase.SenderProtection
         ? "PHASE 1 OF 2"
         : "PHASE 2 OF 2";
 
@@ -245,12 +245,12 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
     {
         get
         {
-            if (OperationProgressTotal <= 0) return ScanPhase == BasicScanPhase.ProtectedAddresses
+            if (OperationProgressTotal <= 0) return ScanPhase == BasicScanPhase.SenderProtection
                 ? "Preparing the sent-mail protection check"
                 : "Preparing your Inbox scan";
 
             var completed = Math.Min(OperationProgressCompleted, OperationProgressTotal);
-            return ScanPhase == BasicScanPhase.ProtectedAddresses
+            return ScanPhase == BasicScanPhase.SenderProtection
                 ? $"Checked {completed:N0} of {OperationProgressTotal:N0} sent messages"
                 : $"Scanned {completed:N0} of {OperationProgressTotal:N0} messages";
         }
@@ -429,7 +429,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         IsConfirmationOpen = false;
         Candidates.Clear();
         ResetCounts();
-        ScanPhase = BasicScanPhase.ProtectedAddresses;
+        ScanPhase = BasicScanPhase.SenderProtection;
         OperationProgressCompleted = 0;
         OperationProgressTotal = 0;
         ProgressStage = $"{ProgressHeading}. {ProgressDetail}.";
@@ -482,7 +482,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         }
         catch
         {
-            SetScanFailure(BasicCleaningFailureKind.Unknown);
+            SetScanFailure(BasicCleaningFailureKind.Unexpected);
         }
         finally
         {
@@ -496,13 +496,13 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
     {
         (ErrorTitle, ErrorDetail) = failureKind switch
         {
-            BasicCleaningFailureKind.ProtectedAddressUnavailable => (
+            BasicCleaningFailureKind.ContactProtectionUnavailable => (
                 "Your protected contacts could not be verified",
                 "E-Mail Janitor stopped before scanning because it could not safely read the account’s Sent folder. Nothing was moved."),
-            BasicCleaningFailureKind.Connection => (
+            BasicCleaningFailureKind.ConnectionLost => (
                 "Your email connection was interrupted",
                 "Return to Connection, verify the account, then run the scan again. Nothing was moved."),
-            BasicCleaningFailureKind.ProviderUnavailable => (
+            BasicCleaningFailureKind.ServerUnavailable => (
                 "Your mail server did not finish the scan",
                 "Check your internet connection and try again in a moment. Nothing was moved."),
             _ => (
@@ -558,7 +558,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
             {
                 HandleMoveFailure(result with
                 {
-                    FailureKind = result.FailureKind ?? BasicCleaningFailureKind.ResultUnverified
+                    FailureKind = result.FailureKind ?? BasicCleaningFailureKind.MoveVerificationFailed
                 });
                 return;
             }
@@ -591,7 +591,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
                 Moved: 0,
                 Skipped: selected.Length,
                 MovedCandidateIds: [],
-                FailureKind: BasicCleaningFailureKind.Unknown));
+                FailureKind: BasicCleaningFailureKind.Unexpected));
         }
         finally
         {
@@ -617,12 +617,12 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         var details = result.FailureKind switch
         {
             BasicCleaningFailureKind.Cancelled => "The move was stopped. Messages that had not moved yet stayed in the inbox.",
-            BasicCleaningFailureKind.Connection => "The email connection was interrupted. Reconnect the account before trying again.",
+            BasicCleaningFailureKind.ConnectionLost => "The email connection was interrupted. Reconnect the account before trying again.",
             BasicCleaningFailureKind.TrashFolderUnavailable => "Your provider’s Trash folder could not be found. The remaining messages stayed in the inbox.",
             BasicCleaningFailureKind.MailboxChanged => "The inbox changed after the scan. Run a fresh scan before moving anything else.",
-            BasicCleaningFailureKind.UnsupportedMailServer => "This mail server does not support the safe move operation E-Mail Janitor requires.",
-            BasicCleaningFailureKind.ResultUnverified => "E-Mail Janitor could not confirm the complete result with the mail server. Check the account before trying again.",
-            BasicCleaningFailureKind.ProviderUnavailable => "Your mail server did not complete the move. Check the account before trying again.",
+            BasicCleaningFailureKind.MoveNotSupported => "This mail server does not support the safe move operation E-Mail Janitor requires.",
+            BasicCleaningFailureKind.MoveVerificationFailed => "E-Mail Janitor could not confirm the complete result with the mail server. Check the account before trying again.",
+            BasicCleaningFailureKind.ServerUnavailable => "Your mail server did not complete the move. Check the account before trying again.",
             _ => "The remaining messages could not be moved safely. Nothing else was changed."
         };
         ReviewNotice = result.Moved <= 0
@@ -693,7 +693,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         OperationProgressTotal = 0;
         MoveProgress = 0;
         MoveTotal = 0;
-        ScanPhase = BasicScanPhase.ProtectedAddresses;
+        ScanPhase = BasicScanPhase.SenderProtection;
         ProgressStage = "Preparing your scan";
         MovedCount = 0;
         SkippedCount = 0;

@@ -69,10 +69,10 @@ public sealed class BasicJunkCandidateViewModel : ObservableObject
     /// </summary>
     public string CategoryDisplay => Candidate.Category switch
     {
-        BasicJunkCategory.AdvertisingOrPromotions => "Advertising / Promotions",
-        BasicJunkCategory.Newsletter => "Newsletter",
-        BasicJunkCategory.SocialNotification => "Social notification",
-        BasicJunkCategory.MarketingOrBulk => "Marketing / Bulk",
+        BasicJunkCategory.AdvertisingPromotions => "Advertising / Promotions",
+        BasicJunkCategory.Newsletters => "Newsletter",
+        BasicJunkCategory.SocialNotifications => "Social notification",
+        BasicJunkCategory.MarketingBulk => "Marketing / Bulk",
         _ => "Junk"
     };
 }

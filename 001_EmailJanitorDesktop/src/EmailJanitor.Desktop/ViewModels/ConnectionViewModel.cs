@@ -574,8 +574,8 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 Organization.Activate(active, true);
                 CurrentSection = NavigationSection.Organization;
                 var result = await Organization.RunScheduledClaimedScanAsync().ConfigureAwait(true);
-                if (result is ScheduledOrganizationScanResult.Reviewed or
-                    ScheduledOrganizationScanResult.Completed)
+                if (result is ScheduledOrganizationScanResult.ReviewReady or
+                    ScheduledOrganizationScanResult.AuthorizedMovesCompleted)
                 {
                     CurrentSection = NavigationSection.Organization;
                 }
@@ -684,7 +684,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         var result = await _emailConnection.ConnectAsync(request, _lifetime.Token);
         if (!result.Succeeded)
         {
-            if (result.FailureKind == ConnectionFailureKind.OAuthCancelled)
+            if (result.FailureKind == ConnectionFailureKind.OAuthSignInCancelled)
             {
                 State = ConnectionUiState.Ready;
                 Message = _messageFactory.Ready();
@@ -692,7 +692,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             }
 
             State = ConnectionUiState.Error;
-            Message = _messageFactory.Failure(result.FailureKind ?? ConnectionFailureKind.ImapConnectionFailed);
+            Message = _messageFactory.Failure(result.FailureKind ?? ConnectionFailureKind.Unexpected);
             return;
         }
 

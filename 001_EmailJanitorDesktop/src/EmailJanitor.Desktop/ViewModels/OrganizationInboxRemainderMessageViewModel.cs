@@ -28,13 +28,13 @@ public sealed class OrganizationInboxRemainderMessageViewModel
 
     public string Reason => Message.Reason switch
     {
-        OrganizationInboxRemainderReason.ArrivedAfterScan => "Arrived after this run was scanned",
-        OrganizationInboxRemainderReason.UnselectedDuringReview => "Left unselected during review",
-        OrganizationInboxRemainderReason.AfterCurrentDateCutoff => "After today's cutoff",
-        OrganizationInboxRemainderReason.ReceivedDateUnavailable => "Received date could not be safely verified",
-        OrganizationInboxRemainderReason.ProtectedByExistingSafetyPolicy => "Excluded from this run by existing safety policy",
-        OrganizationInboxRemainderReason.AlreadyDeletedOnServer => "Already marked deleted on the server",
-        OrganizationInboxRemainderReason.MissingSenderDetails => "Sender details were unavailable during scan",
+        OrganizationInboxRemainderReason.ArrivedOrAppearedAfterScan => "Arrived after this run was scanned",
+        OrganizationInboxRemainderReason.LeftUnselected => "Left unselected during review",
+        OrganizationInboxRemainderReason.CurrentDayProtected => "After today's cutoff",
+        OrganizationInboxRemainderReason.MissingReceivedDate => "Received date could not be safely verified",
+        OrganizationInboxRemainderReason.ExcludedJunkOrClutter => "Excluded from this run by existing safety policy",
+        OrganizationInboxRemainderReason.DeletedFlagged => "Already marked deleted on the server",
+        OrganizationInboxRemainderReason.MissingSenderMetadata => "Sender details were unavailable during scan",
         _ => "Left in Inbox for another verified server-side reason"
     };
 }

@@ -295,9 +295,9 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
         _licenseStatus.IntegrityState switch
         {
             LicenseIntegrityState.Verified => "Critical files verified",
-            LicenseIntegrityState.DevelopmentBuild => "Development build",
+            LicenseIntegrityState.DevelopmentBypass => "Development build",
             LicenseIntegrityState.ManifestMissing => "Manifest missing",
-            LicenseIntegrityState.Failed => "Verification failed",
+            LicenseIntegrityState.VerificationFailed => "Verification failed",
             _ => "Not checked",
         };
 
@@ -323,7 +323,7 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (_licenseStatus.FailureKind is not ProLicenseFailureKind.None and not ProLicenseFailureKind.MissingRegistration
+        if (_licenseStatus.FailureKind is not ProLicenseFailureKind.None and not ProLicenseFailureKind.Missing
             && !string.IsNullOrWhiteSpace(_licenseStatus.CustomerMessage))
         {
             ErrorTitle = GetFailureTitle(_licenseStatus.FailureKind);
@@ -351,7 +351,7 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
             return;
         }
 
-        if (_licenseStatus.FailureKind is not ProLicenseFailureKind.None and not ProLicenseFailureKind.MissingRegistration
+        if (_licenseStatus.FailureKind is not ProLicenseFailureKind.None and not ProLicenseFailureKind.Missing
             && !string.IsNullOrWhiteSpace(_licenseStatus.CustomerMessage))
         {
             ErrorTitle = GetFailureTitle(_licenseStatus.FailureKind);
@@ -586,10 +586,10 @@ public sealed class LicenseViewModel : ObservableObject, IDisposable
         return failureKind switch
         {
             ProLicenseFailureKind.Revoked => "This key has been revoked",
-            ProLicenseFailureKind.MachineMismatch => "This license is bound elsewhere",
-            ProLicenseFailureKind.ReactivationLimitReached => "Activation data needs attention",
-            ProLicenseFailureKind.ApplicationIntegrityFailure => "Application integrity check failed",
-            ProLicenseFailureKind.InvalidKey => "This key is not valid",
+            ProLicenseFailureKind.MachineBindingMismatch => "This license is bound elsewhere",
+            ProLicenseFailureKind.ActivationDataInvalid => "Activation data needs attention",
+            ProLicenseFailureKind.IntegrityCheckFailed => "Application integrity check failed",
+            ProLicenseFailureKind.InvalidRegistration => "This key is not valid",
             _ => "Pro is not available"
         };
     }

@@ -119,8 +119,8 @@ public sealed class OrganizationCandidateViewModel : ObservableObject
             {
                 return Candidate.JunkCategory switch
                 {
-                    BasicJunkCategory.Advertising => "Junk recommendation · Advertising",
-                    BasicJunkCategory.BulkMarketing => "Junk recommendation · Bulk marketing",
+                    BasicJunkCategory.AdvertisingPromotions => "Junk recommendation · Advertising",
+                    BasicJunkCategory.MarketingBulk => "Junk recommendation · Bulk marketing",
                     _ => "Junk recommendation"
                 };
             }

@@ -76,21 +76,17 @@ public sealed class ConnectionMessageFactory
     public ConnectionMessage Failure(ConnectionFailureKind failureKind) =>
         failureKind switch
         {
-            ConnectionFailureKind.AuthenticationRejected => new ConnectionMessage(
+            ConnectionFailureKind.CredentialsRejected => new ConnectionMessage(
                 ConnectionMessageTone.Error,
                 "CHECK DETAILS",
                 "Check your email and app password",
                 "Use the app password created in your email account settings, not your regular sign-in password."),
-            ConnectionFailureKind.UnsupportedCapabilities => UnsupportedProvider(),
-            ConnectionFailureKind.UnsupportedProvider => UnsupportedProvider(),
-            ConnectionFailureKind.AuthenticationMechanismUnsupported => UnsupportedProvider(),
-            ConnectionFailureKind.AuthenticationGuidanceUnavailable => UnsupportedProvider(),
-            ConnectionFailureKind.EndpointUnreachable => new ConnectionMessage(
+            ConnectionFailureKind.ServerUnavailable => new ConnectionMessage(
                 ConnectionMessageTone.Error,
                 "CHECK CONNECTION",
                 "The mail server is not responding",
                 "Check your internet connection. If it still will not connect, review Advanced server settings."),
-            ConnectionFailureKind.SecureConnectionFailed => new ConnectionMessage(
+            ConnectionFailureKind.SecureConnectionRejected => new ConnectionMessage(
                 ConnectionMessageTone.Error,
                 "CHECK SETTINGS",
                 "The secure connection could not be verified",
