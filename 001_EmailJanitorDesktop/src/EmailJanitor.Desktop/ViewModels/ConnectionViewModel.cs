@@ -526,7 +526,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
                 return ScheduledOrganizationScanResult.NotDue;
             }
 
-            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy)
+            if (IsBusy || BasicClean.IsBusy || Organization.IsBusy || Organization.IsReview || Organization.IsAnyDialogOpen)
             {
                 return ScheduledOrganizationScanResult.Deferred;
             }
@@ -1060,6 +1060,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             await _emailConnection.DisconnectAsync(_lifetime.Token).ConfigureAwait(true);
             BasicClean.Deactivate();
             Organization.Deactivate();
+            UpdateActiveAccountIndicators();
         }
 
         _endpointEdited = false;
@@ -1332,6 +1333,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
             Organization.Deactivate();
             State = ConnectionUiState.Ready;
             Message = _messageFactory.Disconnected();
+            UpdateActiveAccountIndicators();
         }
 
         CurrentSection = NavigationSection.Connection;
@@ -1544,6 +1546,7 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
         RemoveSelectedAccountCommand.NotifyCanExecuteChanged();
         OrganizeSelectedAccountsCommand.NotifyCanExecuteChanged();
         ToggleAdvancedCommand.NotifyCanExecuteChanged();
+        ShowConnectionCommand.NotifyCanExecuteChanged();
         ShowBasicCleanCommand.NotifyCanExecuteChanged();
         ShowOrganizationCommand.NotifyCanExecuteChanged();
         ShowLicenseCommand.NotifyCanExecuteChanged();
