@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using EmailJanitor.Abstractions;
-using EmailJanitor.Desktop.Contracts;
 
 namespace EmailJanitor.Desktop.ViewModels;
 
@@ -120,19 +119,19 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     {
         return failureKind switch
         {
-            OrganizationFailureKind.OperationCanceled =>
+            OrganizationFailureKind.Cancelled =>
                 "Undo was stopped. No unconfirmed restore was reported as successful.",
-            OrganizationFailureKind.ConnectionFailed =>
+            OrganizationFailureKind.ConnectionLost =>
                 "The email account could not be reconnected long enough to prove the restored server state.",
-            OrganizationFailureKind.DestinationUnavailable =>
+            OrganizationFailureKind.FolderUnavailable =>
                 "The recorded previous folder could not be opened. Nothing was treated as undone.",
-            OrganizationFailureKind.SourceChanged =>
+            OrganizationFailureKind.MailboxChanged =>
                 "The source mailbox changed before undo could be proven. E-Mail Janitor stopped rather than guess.",
             OrganizationFailureKind.MoveVerificationFailed =>
                 "E-Mail Janitor could not prove both sides of the restore on the server, so no unverified undo was reported.",
-            OrganizationFailureKind.UnsupportedProvider =>
+            OrganizationFailureKind.MoveNotSupported =>
                 "This provider does not support the safe server move required for Undo.",
-            OrganizationFailureKind.ProRequired =>
+            OrganizationFailureKind.ProLicenseRequired =>
                 "Pro access is required to undo a completed Organization run.",
             _ => "Undo could not be confirmed safely. No unverified restore was reported as successful."
         };
@@ -379,19 +378,19 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     {
         return failureKind switch
         {
-            OrganizationFailureKind.OperationCanceled =>
+            OrganizationFailureKind.Cancelled =>
                 "The correction was stopped. No unconfirmed move was added to the run summary.",
-            OrganizationFailureKind.ConnectionFailed =>
+            OrganizationFailureKind.ConnectionLost =>
                 "The email account could not be reconnected long enough to confirm the correction.",
-            OrganizationFailureKind.DestinationUnavailable =>
+            OrganizationFailureKind.FolderUnavailable =>
                 "The selected destination folder could not be opened safely, so no unconfirmed correction was reported.",
-            OrganizationFailureKind.SourceChanged =>
+            OrganizationFailureKind.MailboxChanged =>
                 "The source folder changed before the correction could be confirmed. Reopen the completed run before trying again.",
             OrganizationFailureKind.MoveVerificationFailed =>
                 "E-Mail Janitor could not prove the corrected folder state on the server, so the run summary was not changed for that move.",
-            OrganizationFailureKind.UnsupportedProvider =>
+            OrganizationFailureKind.MoveNotSupported =>
                 "This provider does not support the safe server move required for this correction.",
-            OrganizationFailureKind.ProRequired =>
+            OrganizationFailureKind.ProLicenseRequired =>
                 "Pro access is required to correct completed Organization moves.",
             _ =>
                 "The correction could not be confirmed safely, so no unverified move was added to the run summary."

@@ -1,9 +1,5 @@
 using System.Collections.Concurrent;
 using System.Windows.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using EmailJanitor.Desktop.Infrastructure;
-using EmailJanitor.Desktop.Models;
 using EmailJanitor.Abstractions;
 
 namespace EmailJanitor.Desktop.ViewModels;

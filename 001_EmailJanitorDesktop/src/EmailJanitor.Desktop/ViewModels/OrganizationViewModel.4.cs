@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.Services;
+using EmailJanitor.Windows;
 
 namespace EmailJanitor.Desktop.ViewModels;
 
@@ -48,7 +49,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         try
         {
             var batch = selectedMessages
-                .Select(message => destination.CreateMoveRequest(message.Receipt.CreateCurrentSourceCandidate(), createRefileMemory: true))
+                .Select(message => destination.CreateMoveRequest(message.Receipt.CreateCurrentSourceCandidate(), isPostRunCorrection: true))
                 .ToArray();
             var result = await _organizationService.OrganizeAsync(batch, progress, _operationCancellation.Token);
             var verifiedMoves = result.VerifiedMoves

@@ -269,15 +269,15 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         SetBillsFifoArchivedCount(result.BillsFifoArchived);
         OnCandidateChanged();
 
-        var detail = (result.FailureKind ?? OrganizationFailureKind.Unknown) switch
+        var detail = (result.FailureKind ?? OrganizationFailureKind.Unexpected) switch
         {
             OrganizationFailureKind.Cancelled => "The operation was stopped. Messages that could not be confirmed as moved were not counted.",
             OrganizationFailureKind.ConnectionLost => "Automatic reconnect could not restore the account. Reconnect before trying the remaining messages again.",
-            OrganizationFailureKind.DestinationUnavailable => "A chosen destination folder could not be prepared safely. The remaining messages stayed in Inbox.",
-            OrganizationFailureKind.InboxChanged => "Inbox changed after the scan. Run a fresh organization scan before moving anything else.",
-            OrganizationFailureKind.ProtocolUnavailable => "Your email provider does not support the safe move method E-Mail Janitor requires.",
-            OrganizationFailureKind.ResultNotConfirmed => "E-Mail Janitor could not confirm the complete result. Check the account before trying again.",
-            OrganizationFailureKind.AccessRequired => "Pro access is no longer available, so the remaining messages were not moved.",
+            OrganizationFailureKind.FolderUnavailable => "A chosen destination folder could not be prepared safely. The remaining messages stayed in Inbox.",
+            OrganizationFailureKind.MailboxChanged => "Inbox changed after the scan. Run a fresh organization scan before moving anything else.",
+            OrganizationFailureKind.MoveNotSupported => "Your email provider does not support the safe move method E-Mail Janitor requires.",
+            OrganizationFailureKind.MoveVerificationFailed => "E-Mail Janitor could not confirm the complete result. Check the account before trying again.",
+            OrganizationFailureKind.ProLicenseRequired => "Pro access is no longer available, so the remaining messages were not moved.",
             _ => "The remaining messages could not be organized safely. Nothing else was reported as moved."
         };
 
@@ -377,9 +377,9 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             {
                 ReviewPreviewStatus = ex.FailureKind switch
                 {
-                    OrganizationFailureKind.InboxChanged =>
+                    OrganizationFailureKind.MailboxChanged =>
                         "This message changed or is no longer available at its scanned location. Run Organization again before moving it.",
-                    OrganizationFailureKind.ConnectionLost or OrganizationFailureKind.CredentialsUnavailable =>
+                    OrganizationFailureKind.ConnectionLost =>
                         "The message preview could not be loaded because the mail connection was interrupted. Nothing was changed.",
                     _ => "The message preview could not be loaded. Nothing was changed."
                 };

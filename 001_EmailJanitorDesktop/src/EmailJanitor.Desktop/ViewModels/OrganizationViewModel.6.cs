@@ -49,7 +49,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 MoveTotal = update.Total;
                 MoveFailedOrSkipped = update.FailedOrSkipped;
                 CurrentMoveItem = update.CurrentItem;
-                CurrentMoveStatus = update.State == OrganizationMoveProgressState.WaitingForServer
+                CurrentMoveStatus = update.State == OrganizationMoveProgressState.Recovering
                     ? "Continuing authorized moves automatically"
                     : update.Stage;
                 CurrentMoveSender = update.CurrentSender ?? string.Empty;
@@ -74,7 +74,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             {
                 var safeResult = result with
                 {
-                    FailureKind = result.FailureKind ?? OrganizationFailureKind.CompletionIncomplete
+                    FailureKind = result.FailureKind ?? OrganizationFailureKind.MoveVerificationFailed
                 };
                 HandleMoveFailure(safeResult);
                 AppendScheduledAuthorizedReviewNotice(
@@ -106,7 +106,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 {
                     HandleMoveFailure(result with
                     {
-                        FailureKind = OrganizationFailureKind.CompletionIncomplete
+                        FailureKind = OrganizationFailureKind.MoveVerificationFailed
                     });
                     AppendScheduledAuthorizedReviewNotice(
                         result.Moved,
@@ -145,10 +145,10 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             AppendScheduledAuthorizedReviewNotice(
                 result.Moved, result.Skipped, priorNotice);
             State = Candidates.Count > 0
-                ? OrganizationUiState.Results
+                ? OrganizationUiState.Review
                 : result.Moved > 0
                     ? OrganizationUiState.Completed
-                    : OrganizationUiState.Idle;
+                    : OrganizationUiState.Ready;
             return new ScheduledAuthorizedMoveOutcome(
                 result.Requested, result.Moved, result.Skipped, false);
         }
@@ -173,7 +173,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 0,
                 Array.Empty<Guid>(),
                 new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase),
-                OrganizationFailureKind.UnexpectedFailure);
+                OrganizationFailureKind.Unexpected);
             HandleMoveFailure(failed);
             AppendScheduledAuthorizedReviewNotice(0, 0, priorNotice);
             return new ScheduledAuthorizedMoveOutcome(requests.Count, 0, 0, true);

@@ -117,7 +117,7 @@ public sealed partial class OrganizationViewModel
         if (State == OrganizationUiState.Review)
         {
             ScheduledAuthorizedMoveOutcome movedAuthorizedMail =
-                await MoveScheduledAuthorizedSenderMemoryAsync().ConfigureAwait(true);
+                await ExecuteScheduledAuthorizedMoveAsync().ConfigureAwait(true);
             if (Account is null || Account.SessionId != scanAccount.SessionId)
             {
                 return ScheduledOrganizationScanResult.Failed;

@@ -100,9 +100,6 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     private string _refileStatus = string.Empty;
     private readonly Dictionary<Guid, OrganizationUndoRestoreTarget> _undoRestoreTargets = [];
     private readonly HashSet<Guid> _pendingUndoCandidateIds = [];
-    private readonly record struct OrganizationUndoRestoreTarget(
-        string SourceFolderFullName,
-        string CurrentFolderFullName);
     private bool _isRunDestinationDrilldownOpen;
     private bool _isPostRunCorrectionBusy;
     private bool _isRefileConfirmationOpen;

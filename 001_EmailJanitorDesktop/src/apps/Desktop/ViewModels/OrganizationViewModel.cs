@@ -2,7 +2,6 @@ using System.Windows.Threading;
 using EmailJanitor.Abstractions;
 using EmailJanitor.Imap;
 using EmailJanitor.Windows;
-using EmailJanitor.Desktop.Infrastructure;
 
 namespace EmailJanitor.Desktop.ViewModels;
 
@@ -203,7 +202,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         if (!page.IsValid)
         {
             throw new OrganizationException(
-                OrganizationFailureKind.NetworkReadTimedOut);
+                OrganizationFailureKind.ServerUnavailable);
         }
 
         var loadedFolder = new OrganizationMailboxFolderViewModel(page.Folder);
@@ -460,20 +459,20 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         MoveProgress = update.EffectiveVerified;
         MoveProcessed = update.EffectiveProcessed;
         IsMoveVerificationPhase =
-            update.State == OrganizationMoveProgressState.VerifyingDestination;
+            update.State == OrganizationMoveProgressState.Verifying;
         MoveTotal = update.Total;
         MoveFailedOrSkipped = update.FailedOrSkipped;
         CurrentMoveItem = update.CurrentItem;
-        CurrentMoveStatus = update.State == OrganizationMoveProgressState.ContinuingAutomatically
+        CurrentMoveStatus = update.State == OrganizationMoveProgressState.Recovering
             ? "Continuing authorized moves automatically"
             : update.Stage;
         CurrentMoveSender = update.CurrentSender ?? string.Empty;
         CurrentMoveSubject = update.CurrentSubject ?? string.Empty;
         CurrentMoveDestination = update.CurrentDestination ?? string.Empty;
         CurrentMoveFailed =
-            update.State == OrganizationMoveProgressState.MessageFailed;
+            update.State == OrganizationMoveProgressState.Failed;
         OperationCompleted =
-            update.State == OrganizationMoveProgressState.VerifyingDestination
+            update.State == OrganizationMoveProgressState.Verifying
                 ? update.EffectiveVerified + update.FailedOrSkipped
                 : update.EffectiveProcessed + update.FailedOrSkipped;
         OperationTotal = update.Total;
@@ -485,11 +484,11 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         MoveProgress = update.EffectiveVerified;
         MoveProcessed = update.EffectiveProcessed;
         IsMoveVerificationPhase =
-            update.State == OrganizationMoveProgressState.VerifyingDestination;
+            update.State == OrganizationMoveProgressState.Verifying;
         MoveTotal = update.Total;
         MoveFailedOrSkipped = update.FailedOrSkipped;
         CurrentMoveItem = update.CurrentItem;
-        var status = update.State == OrganizationMoveProgressState.ContinuingAutomatically
+        var status = update.State == OrganizationMoveProgressState.Recovering
             ? "Continuing automatically"
             : update.Stage;
         CurrentMoveStatus = status;
@@ -497,9 +496,9 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         CurrentMoveSubject = update.CurrentSubject ?? string.Empty;
         CurrentMoveDestination = update.CurrentDestination ?? string.Empty;
         CurrentMoveFailed =
-            update.State == OrganizationMoveProgressState.MessageFailed;
+            update.State == OrganizationMoveProgressState.Failed;
         OperationCompleted =
-            update.State == OrganizationMoveProgressState.VerifyingDestination
+            update.State == OrganizationMoveProgressState.Verifying
                 ? update.EffectiveVerified + update.FailedOrSkipped
                 : update.EffectiveProcessed + update.FailedOrSkipped;
         OperationTotal = update.Total;
