@@ -28,6 +28,8 @@ public static class TestImapServer
         lock (Gate)
         {
             File.AppendAllText(UsersFile, $"{address}:{{PLAIN}}{password}:65534:65534::{HomeFolder}/{address}::\n");
+            // Dovecot looks at the users file at most once a second: let the new line become visible.
+            Thread.Sleep(1100);
         }
 
         return (address, password);
