@@ -149,4 +149,141 @@ public sealed partial class OrganizationViewModel
             && !IsCustomFolderLoading
             && !IsCustomFolderSaving
             && !IsCustomFolderDeleting;
+
+    private void RequestRemoveCustomFolder(ProFolderOption option)
+    {
+        if (!CanRequestRemoveCustomFolder(option))
+        {
+            return;
+        }
+
+        ClearCustomFolderStatus();
+        _pendingCustomFolderDeletion = option;
+        IsCustomFolderDeleteConfirmationOpen = true;
+    }
+
+    private bool CanConfirmRemoveCustomFolder()
+        => IsCustomFolderDeleteConfirmationOpen
+            && !IsCustomFolderDeleting
+            && _pendingCustomFolderDeletion is not null
+            && IsAvailable;
+
+    private async Task ConfirmRemoveCustomFolderAsync()
+    {
+        ConnectedAccountContext? account = Account;
+        ProFolderOption? option = _pendingCustomFolderDeletion;
+        if (!CanConfirmRemoveCustomFolder() || account is null || option is null)
+        {
+            return;
+        }
+
+        IsCustomFolderDeleting = true;
+        try
+        {
+            OrganizationFolderDeletionResult result = await _organizationService
+                .DeleteCustomOrganizationFolderAsync(option.DisplayName, _lifetime.Token)
+                .ConfigureAwait(true);
+            if (Account is null || Account.SessionId != account.SessionId)
+            {
+                return;
+            }
+
+            if (result.Status is OrganizationFolderDeletionStatus.NotEmpty)
+            {
+                SetCustomFolderStatus(
+                    $"{option.DisplayName} was not removed because the server folder contains {result.MessageCount:N0} message{(result.MessageCount == 1 ? string.Empty : "s")}. The folder was left unchanged.",
+                    isError: true);
+                return;
+            }
+
+            if (result.Status is not (OrganizationFolderDeletionStatus.Deleted or OrganizationFolderDeletionStatus.NotFound))
+            {
+                SetCustomFolderStatus($"{option.DisplayName} cannot be removed. Nothing was changed.", isError: true);
+                return;
+            }
+
+            string[] remainingNames = DestinationOptions
+                .Where(destination => destination.IsCustom
+                    && !string.Equals(destination.DisplayName, option.DisplayName, StringComparison.OrdinalIgnoreCase))
+                .Select(destination => destination.DisplayName)
+                .ToArray();
+            Task saveTask = _customFolderStore.SaveAsync(account.AccountId, remainingNames, _lifetime.Token);
+            _customFolderMutationTask = Task.WhenAll(_customFolderMutationTask, saveTask);
+            await saveTask.ConfigureAwait(true);
+
+            if (Account is null || Account.SessionId != account.SessionId)
+            {
+                return;
+            }
+
+            ApplyCustomFolderNames(remainingNames);
+            SetCustomFolderStatus(
+                result.Status == OrganizationFolderDeletionStatus.Deleted
+                    ? $"{option.DisplayName} was removed, and its empty server folder was deleted."
+                    : $"{option.DisplayName} was removed. No server folder existed for it.",
+                isError: false);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+        catch
+        {
+            if (Account is not null && Account.SessionId == account.SessionId)
+            {
+                SetCustomFolderStatus(
+                    $"{option.DisplayName} could not be removed safely. Check the server folder before trying again.",
+                    isError: true);
+            }
+        }
+        finally
+        {
+            IsCustomFolderDeleting = false;
+            CancelRemoveCustomFolder();
+        }
+    }
+
+    private void CancelRemoveCustomFolder()
+    {
+        _pendingCustomFolderDeletion = null;
+        IsCustomFolderDeleteConfirmationOpen = false;
+    }
+
+    private void ClearCustomFolderStatus()
+    {
+        IsCustomFolderStatusError = false;
+        CustomFolderStatus = string.Empty;
+        OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
+    }
+
+    private void SetCustomFolderStatus(string message, bool isError)
+    {
+        IsCustomFolderStatusError = isError;
+        CustomFolderStatus = message;
+        OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
+    }
+
+    private void ResetDestinationOptions() => ApplyCustomFolderNames([]);
+
+    /// <summary>
+    /// Rebuilds the shared destination vocabulary in place: the default folders,
+    /// the account's valid custom folders, then Trash.
+    /// </summary>
+    private void ApplyCustomFolderNames(IReadOnlyCollection<string> names)
+    {
+        ProFolderOption[] customOptions = names
+            .Where(name => OrganizationFolderNamePolicy.TryNormalizeCustomName(name, out _, out _))
+            .Select(ProFolderOption.CreateCustom)
+            .DistinctBy(option => option.DisplayName, StringComparer.OrdinalIgnoreCase)
+            .ToArray();
+
+        DestinationOptions.Clear();
+        foreach (ProFolderOption option in ProFolderOption.LockedDefaults
+            .Where(option => !option.IsTrash)
+            .Concat(customOptions)
+            .Append(ProFolderOption.Trash))
+        {
+            DestinationOptions.Add(option);
+        }
+    }
 }
