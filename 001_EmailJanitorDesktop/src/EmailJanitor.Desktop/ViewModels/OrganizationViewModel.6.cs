@@ -41,27 +41,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         _operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         var dispatcherProgress = new DispatcherProgress<OrganizationMoveProgress>(
             System.Windows.Threading.Dispatcher.CurrentDispatcher,
-            update =>
-            {
-                MoveProgress = update.EffectiveVerified;
-                MoveProcessed = update.EffectiveProcessed;
-                IsMoveVerificationPhase = update.State == OrganizationMoveProgressState.Verifying;
-                MoveTotal = update.Total;
-                MoveFailedOrSkipped = update.FailedOrSkipped;
-                CurrentMoveItem = update.CurrentItem;
-                CurrentMoveStatus = update.State == OrganizationMoveProgressState.Recovering
-                    ? "Continuing authorized moves automatically"
-                    : update.Stage;
-                CurrentMoveSender = update.CurrentSender ?? string.Empty;
-                CurrentMoveSubject = update.CurrentSubject ?? string.Empty;
-                CurrentMoveDestination = update.CurrentDestination ?? string.Empty;
-                CurrentMoveFailed = update.State == OrganizationMoveProgressState.Failed;
-                OperationCompleted = update.State == OrganizationMoveProgressState.Verifying
-                    ? update.EffectiveVerified + update.FailedOrSkipped
-                    : update.EffectiveProcessed + update.FailedOrSkipped;
-                OperationTotal = update.Total;
-                ProgressStage = CurrentMoveStatus;
-            });
+            ReportAuthorizedMoveProgress);
 
         try
         {
