@@ -313,6 +313,8 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                 Candidates.RemoveAt(index);
             }
         }
+
+        RefreshReviewDestinationFilter();
     }
 
     private void CancelConfirmation()
