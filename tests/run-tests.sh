@@ -81,9 +81,11 @@ chown 65534:65534 "$DIR/mail" "$DIR/home"   # mail processes run as nobody/nogro
 chmod 755 "$DIR/mail" "$DIR/home"
 
 # --- 3. Test CA + server certificate, trusted system-wide ----------------------------------
+# A new CA name each run: .NET caches a CA's revocation list by the CA's name, and a cached
+# list signed by an earlier run's key would fail the next run's revocation check.
 openssl req -x509 -newkey rsa:2048 -nodes -days 30 -sha256 \
   -keyout "$DIR/ssl/ca.key" -out "$DIR/ssl/ca.crt" \
-  -subj "/CN=E-Mail Janitor Test CA" \
+  -subj "/CN=E-Mail Janitor Test CA $(date -u +%Y%m%dT%H%M%S) $$" \
   -addext "basicConstraints=critical,CA:TRUE" \
   -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
 openssl req -newkey rsa:2048 -nodes -sha256 \
