@@ -328,13 +328,6 @@ public sealed partial class MailKitEmailConnection
         return enabled ? category : null;
     }
 
-    private static bool IsSocialNetworkSender(string address)
-    {
-        var at = address.LastIndexOf('@');
-        var domain = at < 0 ? string.Empty : address[(at + 1)..].ToLowerInvariant();
-        return KnownCompanyCatalogData.Definitions.Any(company =>
-            company.PreferredFolder == ProFolder.Social
-            && (company.SenderAddresses.Contains(address.ToLowerInvariant())
-                || company.Domains.Any(known => domain == known || domain.EndsWith("." + known, StringComparison.Ordinal))));
-    }
+    private static bool IsSocialNetworkSender(string address) =>
+        FindCatalogCompany(address)?.Company.PreferredFolder == ProFolder.Social;
 }

@@ -9,12 +9,6 @@ namespace EmailJanitor.Imap;
 
 public sealed partial class MailKitEmailConnection
 {
-    public Task<OrganizationScanResult> ScanForOrganizationAsync(
-        OrganizationScanOptions options,
-        IProgress<OrganizationScanProgress>? progress,
-        CancellationToken cancellationToken) =>
-        throw new NotImplementedException("The organization scan is written by the organization issue.");
-
     public Task<OrganizationMoveResult> OrganizeAsync(
         IReadOnlyCollection<OrganizationMoveRequest> requests,
         IProgress<OrganizationMoveProgress>? progress,

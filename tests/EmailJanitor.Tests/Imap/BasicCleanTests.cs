@@ -1,7 +1,6 @@
 using EmailJanitor.Abstractions;
 using EmailJanitor.Tests.Support;
 using MailKit;
-using MailKit.Search;
 
 namespace EmailJanitor.Tests.Imap;
 
@@ -39,8 +38,8 @@ public sealed class BasicCleanTests
         Assert.True(moved.Succeeded);
         Assert.Equal(scan.Candidates.Select(candidate => candidate.CandidateId).Order(), moved.MovedCandidateIds.Order());
         using var client = await account.OpenClientAsync();
-        Assert.Equal(["Our club newsletter", "Photos from the weekend"], await SubjectsAsync(client.Inbox));
-        Assert.Equal(["50% off: summer sale", "Weekly digest"], await SubjectsAsync(client.GetFolder(SpecialFolder.Trash)!));
+        Assert.Equal(["Our club newsletter", "Photos from the weekend"], await ImapTestAccount.SubjectsAsync(client.Inbox));
+        Assert.Equal(["50% off: summer sale", "Weekly digest"], await ImapTestAccount.SubjectsAsync(client.GetFolder(SpecialFolder.Trash)!));
     }
 
     [Fact]
@@ -60,14 +59,6 @@ public sealed class BasicCleanTests
         Assert.Equal(0, moved.Moved);
         Assert.Empty(moved.MovedCandidateIds);
         using var client = await account.OpenClientAsync();
-        Assert.Equal(["Weekly digest"], await SubjectsAsync(client.Inbox));
-    }
-
-    private static async Task<string[]> SubjectsAsync(IMailFolder folder)
-    {
-        await folder.OpenAsync(FolderAccess.ReadOnly);
-        var uids = await folder.SearchAsync(SearchQuery.All);
-        var summaries = uids.Count == 0 ? [] : await folder.FetchAsync(uids, MessageSummaryItems.Envelope);
-        return summaries.Select(summary => summary.Envelope!.Subject ?? string.Empty).Order().ToArray();
+        Assert.Equal(["Weekly digest"], await ImapTestAccount.SubjectsAsync(client.Inbox));
     }
 }

@@ -2,6 +2,7 @@ using EmailJanitor.Abstractions;
 using EmailJanitor.Imap;
 using MailKit;
 using MailKit.Net.Imap;
+using MailKit.Search;
 using MailKit.Security;
 using MimeKit;
 
@@ -24,12 +25,12 @@ public sealed class ImapTestAccount
 
     public static ImapTestAccount Create() => new(TestImapServer.CreateAccount("gmail.com"));
 
-    public static MailKitEmailConnection NewConnection() =>
-        new(new UnconfiguredOAuthTokenProvider(), new DiscardingDiagnosticLog());
+    public static MailKitEmailConnection NewConnection(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null) =>
+        new(new UnconfiguredOAuthTokenProvider(), new DiscardingDiagnosticLog(), knownCompanySenderIdentityStore);
 
-    public async Task<MailKitEmailConnection> ConnectAsync()
+    public async Task<MailKitEmailConnection> ConnectAsync(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null)
     {
-        var connection = NewConnection();
+        var connection = NewConnection(knownCompanySenderIdentityStore);
         var result = await connection.ConnectAsync(Request, CancellationToken.None);
         Assert.True(result.Succeeded, $"connect failed: {result.FailureKind}");
         return connection;
@@ -57,6 +58,37 @@ public sealed class ImapTestAccount
 
         await client.DisconnectAsync(true);
         return uids.ToArray();
+    }
+
+    /// <summary>Appends the messages to the named folder, created when missing.</summary>
+    public async Task AppendToFolderAsync(string folderName, params MimeMessage[] messages)
+    {
+        using var client = await OpenClientAsync();
+        var personal = client.GetFolder(client.PersonalNamespaces[0]);
+        var folder = (await personal.GetSubfoldersAsync()).FirstOrDefault(candidate => candidate.Name == folderName)
+                     ?? await personal.CreateAsync(folderName, true);
+        foreach (var message in messages)
+        {
+            await folder!.AppendAsync(message, MessageFlags.None, message.Date);
+        }
+
+        await client.DisconnectAsync(true);
+    }
+
+    /// <summary>The subjects in the folder, sorted.</summary>
+    public static async Task<string[]> SubjectsAsync(IMailFolder folder)
+    {
+        await folder.OpenAsync(FolderAccess.ReadOnly);
+        var uids = await folder.SearchAsync(SearchQuery.All);
+        var summaries = uids.Count == 0 ? [] : await folder.FetchAsync(uids, MessageSummaryItems.Envelope);
+        return summaries.Select(summary => summary.Envelope!.Subject ?? string.Empty).Order().ToArray();
+    }
+
+    /// <summary>The subjects in the named folder, sorted.</summary>
+    public async Task<string[]> SubjectsAsync(string folderName)
+    {
+        using var client = await OpenClientAsync();
+        return await SubjectsAsync(await client.GetFolderAsync(folderName));
     }
 
     public static MimeMessage Message(string from, string subject, string body = "Hello.", params (string Name, string Value)[] headers)
