@@ -9,12 +9,6 @@ namespace EmailJanitor.Imap;
 
 public sealed partial class MailKitEmailConnection
 {
-    public Task<OrganizationMoveResult> OrganizeAsync(
-        IReadOnlyCollection<OrganizationMoveRequest> requests,
-        IProgress<OrganizationMoveProgress>? progress,
-        CancellationToken cancellationToken) =>
-        throw new NotImplementedException("Organize moves are written by the organization issue.");
-
     public Task<IReadOnlyList<OrganizationMailboxFolder>> GetMailboxFoldersAsync(CancellationToken cancellationToken) =>
         RunOrganizationStepAsync<IReadOnlyList<OrganizationMailboxFolder>>(
             "MailboxFolders",

@@ -123,12 +123,16 @@ public sealed partial class MailKitEmailConnection
         await DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
     }
 
-    /// <summary>Runs one step of an operation on the live session; a dropped session is reconnected and the step repeated.</summary>
+    /// <summary>
+    /// Runs one step of an operation on the live session; a dropped session is reconnected (after onReconnecting is told)
+    /// and the step repeated.
+    /// </summary>
     private async Task<T> RunWithRecoveryAsync<T>(
         SessionRecoveryScope recoveryScope,
         string operationStage,
         Func<ImapClient, Task<T>> step,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        Action? onReconnecting = null)
     {
         var client = _client ?? throw new BasicCleaningException(BasicCleaningFailureKind.ConnectionLost);
         for (;;)
@@ -138,6 +142,7 @@ public sealed partial class MailKitEmailConnection
             {
                 if (!client.IsConnected)
                 {
+                    onReconnecting?.Invoke();
                     client = await ReconnectSessionAsync(recoveryScope, operationStage, "session-not-connected", cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -146,6 +151,7 @@ public sealed partial class MailKitEmailConnection
             }
             catch (Exception exception) when (IsRecoverableReconnectAttemptFailure(exception, cancellationToken))
             {
+                onReconnecting?.Invoke();
                 client = await ReconnectSessionAsync(recoveryScope, operationStage, "session-dropped", cancellationToken)
                     .ConfigureAwait(false);
             }
