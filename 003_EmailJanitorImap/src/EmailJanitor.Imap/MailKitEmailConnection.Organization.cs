@@ -211,7 +211,9 @@ public sealed partial class MailKitEmailConnection
                 "inbox-open",
                 async client =>
                 {
-                    var inbox = await OpenInboxAsync(client, cancellationToken).ConfigureAwait(false);
+                    // A fresh EXAMINE: the count and UIDVALIDITY are the server's as of now.
+                    var inbox = client.Inbox;
+                    await inbox.OpenAsync(FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
                     return (inbox.FullName, inbox.UidValidity, inbox.Count);
                 },
                 cancellationToken)
@@ -232,8 +234,8 @@ public sealed partial class MailKitEmailConnection
                             throw new OrganizationException(OrganizationFailureKind.MailboxChanged);
                         }
 
-                        return end < inbox.Count
-                            ? await inbox.FetchAsync(start, end, InboxFetchRequest, cancellationToken).ConfigureAwait(false)
+                        return start < inbox.Count
+                            ? await inbox.FetchAsync(start, Math.Min(end, inbox.Count - 1), InboxFetchRequest, cancellationToken).ConfigureAwait(false)
                             : [];
                     },
                     cancellationToken)

@@ -143,6 +143,8 @@ public sealed partial class MailKitEmailConnection
 
                     if (item is not { Verified: true, DestinationUid: { } destinationUid, DestinationUidValidity: { } destinationUidValidity })
                     {
+                        // Counted once: as failed or skipped, no longer as processed.
+                        processed--;
                         failedOrSkipped++;
                         failureKind ??= item.ServerAcknowledged ? OrganizationFailureKind.MoveVerificationFailed : null;
                         Report(OrganizationMoveProgressState.Failed, "The move could not be confirmed and was not counted", request);
