@@ -197,6 +197,12 @@ service imap-login {
     port = $IMAPS_PORT
     ssl = yes
   }
+  # The providers' own port: a saved account reconnects with its provider's endpoint (993).
+  inet_listener imaps_provider {
+    address = 127.0.0.1
+    port = 993
+    ssl = yes
+  }
 }
 
 # No auth penalty (extra 2..15 s per repeated failed login from 127.0.0.1):

@@ -7,12 +7,8 @@ namespace EmailJanitor.Tests.Desktop;
 /// <summary>The Connection page's jobs through ConnectionViewModel, against the Dovecot test server.</summary>
 public sealed class ConnectionJobTests
 {
-    private static async Task<(string EmailAddress, string Password)> NewAccountAsync()
-    {
-        var account = TestImapServer.CreateAccount();
-        await Task.Delay(1100); // Dovecot rereads its users file at most once a second.
-        return account;
-    }
+    private static Task<(string EmailAddress, string Password)> NewAccountAsync() =>
+        Task.FromResult(TestImapServer.CreateAccount());
 
     [Fact]
     public async Task Connect_GmailAccount_IsConnectedSavedAndListed()
@@ -121,6 +117,27 @@ public sealed class ConnectionJobTests
         Assert.Equal(first, Assert.Single(desktop.Shell.SavedAccounts).EmailAddress);
         Assert.Equal(first, desktop.Shell.EmailAddress);
         Assert.Equal(firstPassword, desktop.Shell.AppPassword);
+    }
+
+    [Fact]
+    public async Task SavedAccounts_UseSwitchesTheConnectionToTheSelectedAccount()
+    {
+        var (first, firstPassword) = await NewAccountAsync();
+        var (second, secondPassword) = await NewAccountAsync();
+        await using var desktop = new DesktopShell();
+        await desktop.ConnectAsync(first, firstPassword);
+        await DesktopShell.RunAsync(desktop.Shell.AddAnotherAccountCommand);
+        await desktop.ConnectAsync(second, secondPassword);
+        var firstSession = desktop.Shell.SavedAccounts.Single(account => account.EmailAddress == first);
+
+        desktop.Shell.SelectedSavedAccount = firstSession;
+        await DesktopShell.RunAsync(desktop.Shell.UseSelectedAccountCommand);
+
+        Assert.Equal(ConnectionUiState.Connected, desktop.Shell.State);
+        Assert.Equal(first, desktop.Shell.BasicClean.Account?.EmailAddress);
+        Assert.Equal("993", desktop.Shell.Port);
+        Assert.True(desktop.Shell.SavedAccounts.Single(account => account.EmailAddress == first).IsActive);
+        Assert.False(desktop.Shell.SavedAccounts.Single(account => account.EmailAddress == second).IsActive);
     }
 
     [Fact]
