@@ -13,6 +13,7 @@ namespace EmailJanitor.Tests.Desktop;
 internal sealed class DesktopShell : IAsyncDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("emailjanitor-desktop-").FullName;
+    private readonly MailKitEmailConnection _mail;
 
     public DesktopShell(InMemoryCredentialVault? vault = null)
     {
@@ -20,35 +21,27 @@ internal sealed class DesktopShell : IAsyncDisposable
         var log = new LocalInternalDiagnosticLog(Path.Combine(_folder, "diagnostic.log"));
         var oauth = new NotConfiguredEmailOAuthTokenProvider();
         var licence = new UnavailableProLicenseService();
-        var mail = new MailKitEmailConnection(oauth, log, new LocalKnownCompanySenderIdentityStore(Path.Combine(_folder, "known-company-senders.json")));
-        var organization = new OrganizationViewModel(
-            mail,
-            new LocalCustomOrganizationFolderStore(Path.Combine(_folder, "custom-organization-folders.json")),
-            new LocalOrganizationTrashRuleStore(Path.Combine(_folder, "organization-trash-rules.json")),
-            new LocalOrganizationSenderMemoryStore(Path.Combine(_folder, "organization-sender-memory.json")),
-            new LocalOrganizationFirstRunNoticeStore(Path.Combine(_folder, "organization-first-run-notice.json")),
-            new LocalOrganizationStatisticsStore(Path.Combine(_folder, "organization-statistics.json")),
-            new LocalOrganizationDailyCutoffStore(Path.Combine(_folder, "organization-daily-cutoff.json")),
-            new LocalOrganizationDailyScheduleStore(Path.Combine(_folder, "organization-daily-schedule.json")),
-            new RecordingDailyScheduleTaskService(),
-            mail);
+        _mail = new MailKitEmailConnection(oauth, log, new LocalKnownCompanySenderIdentityStore(StorePath("known-company-senders.json")));
+        var organization = NewOrganizationViewModel();
         SelectionStore = new LocalOrganizationAccountSelectionStore(Path.Combine(_folder, "organization-account-selection.json"));
         Shell = new ConnectionViewModel(
             new EmailProviderResolver(),
-            mail,
+            _mail,
             Vault,
             SelectionStore,
             oauth,
             new ConnectionMessageFactory(),
             log,
             licence,
-            new BasicCleanViewModel(mail),
+            new BasicCleanViewModel(_mail),
             organization,
             new LicenseViewModel(licence, log),
             new HelpViewModel());
     }
 
     public InMemoryCredentialVault Vault { get; }
+
+    public RecordingDailyScheduleTaskService TaskScheduler { get; } = new();
 
     public LocalOrganizationAccountSelectionStore SelectionStore { get; }
 
@@ -63,19 +56,47 @@ internal sealed class DesktopShell : IAsyncDisposable
         await RunAsync(Shell.ConnectCommand);
     }
 
-    /// <summary>Runs a command as the view does (its Execute is async void) and waits until it has finished.</summary>
+    /// <summary>
+    /// Runs a command as the view does (its Execute is async void) and waits until it has finished: an
+    /// AsyncCommand raises CanExecuteChanged once it is no longer executing.
+    /// </summary>
     public static async Task RunAsync(System.Windows.Input.ICommand command, object? parameter = null)
     {
         Assert.True(command.CanExecute(parameter));
-        var executing = command.GetType().GetField("_isExecuting", BindingFlags.NonPublic | BindingFlags.Instance)!;
-        command.Execute(parameter);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while ((bool)executing.GetValue(command)!)
+        var executing = command.GetType().GetField("_isExecuting", BindingFlags.NonPublic | BindingFlags.Instance);
+        var finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler changed = (_, _) =>
         {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The command did not finish.");
-            await Task.Delay(20);
+            if (executing is null || !(bool)executing.GetValue(command)!) finished.TrySetResult();
+        };
+        command.CanExecuteChanged += changed;
+        try
+        {
+            command.Execute(parameter);
+            changed(command, EventArgs.Empty);
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+        finally
+        {
+            command.CanExecuteChanged -= changed;
         }
     }
+
+    /// <summary>The path of a store file in this shell's temporary folder.</summary>
+    public string StorePath(string fileName) => Path.Combine(_folder, fileName);
+
+    /// <summary>An organization view model as the program builds it, on this shell's connection, stores and Task Scheduler stand-in.</summary>
+    public OrganizationViewModel NewOrganizationViewModel() => new(
+        _mail,
+        new LocalCustomOrganizationFolderStore(StorePath("custom-organization-folders.json")),
+        new LocalOrganizationTrashRuleStore(StorePath("organization-trash-rules.json")),
+        new LocalOrganizationSenderMemoryStore(StorePath("organization-sender-memory.json")),
+        new LocalOrganizationFirstRunNoticeStore(StorePath("organization-first-run-notice.json")),
+        new LocalOrganizationStatisticsStore(StorePath("organization-statistics.json")),
+        new LocalOrganizationDailyCutoffStore(StorePath("organization-daily-cutoff.json")),
+        new LocalOrganizationDailyScheduleStore(StorePath("organization-daily-schedule.json")),
+        TaskScheduler,
+        _mail);
 
     public async ValueTask DisposeAsync()
     {
