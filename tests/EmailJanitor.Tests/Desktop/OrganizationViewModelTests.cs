@@ -2,6 +2,7 @@ using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.Services;
 using EmailJanitor.Desktop.ViewModels;
 using EmailJanitor.Tests.Support;
+using MailKit;
 
 namespace EmailJanitor.Tests.Desktop;
 
@@ -86,7 +87,7 @@ public sealed class OrganizationViewModelTests
         Assert.Equal(["Receipts 2020"], organization.DestinationOptions.Where(option => option.IsCustom).Select(option => option.DisplayName));
         Assert.Equal(["Receipts 2020"], await store.LoadAsync(organization.Account!.AccountId, default));
         using var check = await mail.OpenClientAsync();
-        var folders = await check.GetFoldersAsync(check.PersonalNamespaces[0], MailKit.StatusItems.Count);
+        var folders = await check.GetFoldersAsync(check.PersonalNamespaces[0], StatusItems.Count);
         Assert.DoesNotContain(folders, folder => folder.FullName == "Old Projects");
         Assert.Equal(1, folders.Single(folder => folder.FullName == "Receipts 2020").Count);
     }
@@ -167,6 +168,38 @@ public sealed class OrganizationViewModelTests
         Assert.Equal((3, 2, 0), (restarted.RunSelectedCount, restarted.RunOrganizedCount, restarted.RunTrashCount));
         Assert.Equal("Travel", Assert.Single(restarted.RunDestinationStatistics).Destination);
         Assert.False(restarted.HasStatisticsStatus);
+    }
+
+    [Fact]
+    public async Task ReviewPreview_LoadsThePlainBody_AndAChangedMailboxShowsItsStatus()
+    {
+        await using var desktop = new DesktopShell();
+        var (mail, organization) = await ProAsync(desktop);
+        var uid = (await mail.AppendAsync(null, ImapTestAccount.Message("friend@example.com", "Plans", "See you on Friday.")))[0];
+        uint uidValidity;
+        using (var client = await mail.OpenClientAsync())
+        {
+            await client.Inbox.OpenAsync(FolderAccess.ReadOnly);
+            uidValidity = client.Inbox.UidValidity;
+        }
+
+        // The scan that lists review rows needs the WPF Dispatcher; the row here holds what it reports for the message.
+        var account = organization.Account!;
+        OrganizationCandidateViewModel Row(uint validity) => new(
+            new OrganizationCandidate(Guid.NewGuid(), account.AccountId, account.SessionId, "INBOX", validity, uid,
+                "Friend", "friend@example.com", "Plans", DateTimeOffset.Now.AddDays(-2), ProFolder.Personal, false),
+            organization.DestinationOptions, () => { }, (_, _, _) => { });
+
+        organization.SelectedReviewCandidate = Row(uidValidity);
+        await UntilAsync(() => !organization.IsReviewPreviewLoading);
+        Assert.Equal("See you on Friday.", organization.ReviewPreviewBody.Trim());
+        Assert.False(organization.IsReviewPreviewStatusError);
+
+        organization.SelectedReviewCandidate = Row(uidValidity + 1);
+        await UntilAsync(() => !organization.IsReviewPreviewLoading);
+        Assert.Equal(string.Empty, organization.ReviewPreviewBody);
+        Assert.True(organization.IsReviewPreviewStatusError);
+        Assert.Equal("This message changed or is no longer available at its scanned location. Run Organization again before moving it.", organization.ReviewPreviewStatus);
     }
 
     [Fact]
