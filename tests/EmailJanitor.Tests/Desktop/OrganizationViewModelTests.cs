@@ -51,15 +51,15 @@ public sealed class OrganizationViewModelTests
         Assert.True(organization.IsCustomFolderStatusError);
         Assert.Equal("That folder is already included in the default set.", organization.CustomFolderStatus);
 
-        foreach (var name in new[] { "Old Projects", "Receipts 2020" })
+        foreach (var name in new[] { "Old Projects", "Receipts 2020", "Someday" })
         {
             organization.NewCustomFolderName = name;
             await DesktopShell.RunAsync(organization.AddCustomFolderCommand);
         }
 
-        Assert.Equal(["Old Projects", "Receipts 2020"], organization.DestinationOptions.Where(option => option.IsCustom).Select(option => option.DisplayName));
+        Assert.Equal(["Old Projects", "Receipts 2020", "Someday"], organization.DestinationOptions.Where(option => option.IsCustom).Select(option => option.DisplayName));
         Assert.True(organization.DestinationOptions.Last().IsTrash);
-        Assert.Equal(["Old Projects", "Receipts 2020"], await store.LoadAsync(organization.Account!.AccountId, default));
+        Assert.Equal(["Old Projects", "Receipts 2020", "Someday"], await store.LoadAsync(organization.Account!.AccountId, default));
 
         using (var client = await mail.OpenClientAsync())
         {
@@ -79,6 +79,8 @@ public sealed class OrganizationViewModelTests
 
         await RemoveAsync("Old Projects");
         Assert.Equal("Old Projects was removed, and its empty server folder was deleted.", organization.CustomFolderStatus);
+        await RemoveAsync("Someday");
+        Assert.Equal("Someday was removed. No server folder existed for it.", organization.CustomFolderStatus);
 
         await RemoveAsync("Receipts 2020");
         Assert.True(organization.IsCustomFolderStatusError);
@@ -162,7 +164,7 @@ public sealed class OrganizationViewModelTests
 
         await using var restarted = desktop.NewOrganizationViewModel();
         restarted.Activate(account, true);
-        await UntilAsync(() => restarted.HasLifetimeStatistics);
+        await UntilAsync(() => restarted.HasRunDestinationStatistics); // filled last, after the lifetime totals
 
         Assert.Equal((2L, 7L, 1L, 3), (restarted.LifetimeRunsCompleted, restarted.LifetimeOrganizedCount, restarted.LifetimeTrashCount, restarted.LifetimeDestinationCount));
         Assert.Equal((3, 2, 0), (restarted.RunSelectedCount, restarted.RunOrganizedCount, restarted.RunTrashCount));
@@ -203,7 +205,7 @@ public sealed class OrganizationViewModelTests
     }
 
     [Fact]
-    public async Task FirstRunNotice_ShownBeforeTheFirstScan_DismissReturnsWithoutScanning()
+    public async Task FirstRunNotice_ShownBeforeTheFirstScan_NotNowReturnsWithoutScanningAndAsksAgain()
     {
         await using var desktop = new DesktopShell();
         var organization = (await ProAsync(desktop)).Organization;
@@ -221,7 +223,9 @@ public sealed class OrganizationViewModelTests
         Assert.False(organization.IsFirstRunNoticeOpen);
         Assert.Equal(1, dismissed);
         Assert.Equal(OrganizationUiState.Ready, organization.State);
-        var notices = new LocalOrganizationFirstRunNoticeStore(desktop.StorePath("organization-first-run-notice.json"));
-        Assert.False(await notices.HasBeenShownAsync(organization.Account!.AccountId, default));
+
+        // "Not now": nothing was accepted, so the next scan request shows the notice again.
+        await DesktopShell.RunAsync(organization.ScanCommand);
+        Assert.True(organization.IsFirstRunNoticeOpen);
     }
 }
