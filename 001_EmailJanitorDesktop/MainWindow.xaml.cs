@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace EmailJanitor.Desktop;
+
+public partial class MainWindow : Window
+{
+    public MainWindow()
+    {
+        InitializeComponent();
+    }
+}
