@@ -8,7 +8,6 @@ public sealed class InMemoryCredentialVault : ICredentialVault
 {
     private readonly List<StoredCredential> _credentials = [];
     private readonly object _gate = new();
-    private StoredCredential? _last;
 
     public Task SaveAsync(StoredCredential credential, CancellationToken cancellationToken)
     {
@@ -17,7 +16,6 @@ public sealed class InMemoryCredentialVault : ICredentialVault
         {
             _credentials.RemoveAll(existing => SameAddress(existing, normalized.EmailAddress));
             _credentials.Add(normalized);
-            _last = normalized;
         }
 
         return Task.CompletedTask;
@@ -25,7 +23,7 @@ public sealed class InMemoryCredentialVault : ICredentialVault
 
     public Task<StoredCredential?> LoadLastAsync(CancellationToken cancellationToken)
     {
-        lock (_gate) return Task.FromResult(_last);
+        lock (_gate) return Task.FromResult(_credentials.LastOrDefault());
     }
 
     public Task<StoredCredential?> LoadAsync(string emailAddress, CancellationToken cancellationToken)
@@ -46,14 +44,7 @@ public sealed class InMemoryCredentialVault : ICredentialVault
 
     public Task DeleteAsync(string emailAddress, CancellationToken cancellationToken)
     {
-        lock (_gate)
-        {
-            _credentials.RemoveAll(existing => SameAddress(existing, emailAddress));
-            if (_last is not null && SameAddress(_last, emailAddress))
-            {
-                _last = _credentials.LastOrDefault();
-            }
-        }
+        lock (_gate) _credentials.RemoveAll(existing => SameAddress(existing, emailAddress));
 
         return Task.CompletedTask;
     }

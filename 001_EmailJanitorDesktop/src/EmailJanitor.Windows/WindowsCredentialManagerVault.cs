@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json;
 using EmailJanitor.Abstractions;
 

@@ -12,13 +12,8 @@ namespace EmailJanitor.Windows;
 /// </summary>
 public sealed class WindowsDailyScheduleTaskService : IWindowsDailyScheduleTaskService
 {
-    private readonly string _programPath;
-
-    public WindowsDailyScheduleTaskService(string? programPath = null)
-    {
-        _programPath = programPath ?? Environment.ProcessPath
-            ?? throw new InvalidOperationException("The program's path is unknown.");
-    }
+    private readonly string _programPath = Environment.ProcessPath
+        ?? throw new InvalidOperationException("The program's path is unknown.");
 
     public async Task ConfigureAsync(
         string accountId,

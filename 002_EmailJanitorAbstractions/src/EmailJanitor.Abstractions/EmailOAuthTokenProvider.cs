@@ -30,4 +30,4 @@ public interface IEmailOAuthTokenProvider
     Task RemoveAccountAsync(EmailOAuthProvider provider, string emailAddress, CancellationToken cancellationToken);
 }
 
-public sealed record OAuthAccessToken(string AccessToken, DateTimeOffset ExpiresAtUtc);
+public sealed record OAuthAccessToken(string AccessToken);

@@ -30,8 +30,4 @@ public interface IOrganizationSupplementalService
 {
     Task<OrganizationSpamPlan> PrepareSpamTrashAsync(OrganizationScanOptions options, CancellationToken cancellationToken);
 }
-public sealed record OrganizationSpamPlan(
-    Guid PlanId,
-    string FolderFullName,
-    uint UidValidity,
-    IReadOnlyList<OrganizationCandidate> Candidates);
+public sealed record OrganizationSpamPlan(IReadOnlyList<OrganizationCandidate> Candidates);

@@ -55,8 +55,4 @@ public sealed record OrganizationMailboxPage(
                            && NextOffset <= Folder.MessageCount;
 }
 
-public sealed record OrganizationMessagePreview(
-    string FolderFullName,
-    uint UidValidity,
-    uint MessageUid,
-    string BodyText);
+public sealed record OrganizationMessagePreview(string BodyText);

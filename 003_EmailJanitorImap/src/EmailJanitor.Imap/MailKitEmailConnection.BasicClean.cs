@@ -51,8 +51,9 @@ public sealed partial class MailKitEmailConnection
                             var request = new FetchRequest(
                                 MessageSummaryItems.UniqueId | MessageSummaryItems.Envelope | MessageSummaryItems.InternalDate,
                                 [HeaderId.ListUnsubscribe, HeaderId.ListId, HeaderId.Precedence]);
-                            var summaries = await inbox.FetchAsync(start, Math.Min(end, inbox.Count - 1), request, cancellationToken)
-                                .ConfigureAwait(false);
+                            IList<IMessageSummary> summaries = start < inbox.Count
+                                ? await inbox.FetchAsync(start, Math.Min(end, inbox.Count - 1), request, cancellationToken).ConfigureAwait(false)
+                                : [];
                             return (inbox.FullName, inbox.UidValidity, summaries);
                         },
                         cancellationToken)
@@ -194,8 +195,7 @@ public sealed partial class MailKitEmailConnection
             return ([], BasicCleaningFailureKind.TrashFolderUnavailable);
         }
 
-        var folder = await client.GetFolderAsync(folderFullName, cancellationToken).ConfigureAwait(false);
-        await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
+        var folder = await OpenFolderAsync(client, folderFullName, FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
         if (folder.UidValidity != expectedUidValidity)
         {
             return ([], BasicCleaningFailureKind.MailboxChanged);
@@ -251,8 +251,9 @@ public sealed partial class MailKitEmailConnection
                     async client =>
                     {
                         var sent = await OpenSentAsync(client, cancellationToken).ConfigureAwait(false);
-                        return await sent.FetchAsync(start, Math.Min(end, sent.Count - 1), MessageSummaryItems.Envelope, cancellationToken)
-                            .ConfigureAwait(false);
+                        return start < sent.Count
+                            ? await sent.FetchAsync(start, Math.Min(end, sent.Count - 1), MessageSummaryItems.Envelope, cancellationToken).ConfigureAwait(false)
+                            : [];
                     },
                     cancellationToken)
                 .ConfigureAwait(false);
@@ -296,16 +297,13 @@ public sealed partial class MailKitEmailConnection
     private static BasicJunkCategory? Classify(IMessageSummary summary, MailboxAddress sender, BasicScanOptions options)
     {
         BasicJunkCategory category;
-        var precedence = summary.Headers?[HeaderId.Precedence]?.Trim().ToLowerInvariant();
-        var hasListHeaders = summary.Headers is { } headers
-                             && (headers.Contains(HeaderId.ListUnsubscribe) || headers.Contains(HeaderId.ListId));
-        var isBulk = precedence is "bulk" or "junk";
+        var isBulk = summary.Headers?[HeaderId.Precedence]?.Trim().ToLowerInvariant() is "bulk" or "junk";
         var subject = summary.Envelope?.Subject ?? string.Empty;
         if (IsSocialNetworkSender(sender.Address))
         {
             category = BasicJunkCategory.SocialNotifications;
         }
-        else if (!hasListHeaders && !isBulk && precedence != "list")
+        else if (!isBulk && !IsListMail(summary))
         {
             return null;
         }
@@ -327,6 +325,12 @@ public sealed partial class MailKitEmailConnection
         };
         return enabled ? category : null;
     }
+
+    /// <summary>Mail of a mailing list: List-Id or List-Unsubscribe headers, or Precedence: list.</summary>
+    private static bool IsListMail(IMessageSummary summary) =>
+        summary.Headers is { } headers
+        && (headers.Contains(HeaderId.ListId) || headers.Contains(HeaderId.ListUnsubscribe)
+            || headers[HeaderId.Precedence]?.Trim().ToLowerInvariant() == "list");
 
     private static bool IsSocialNetworkSender(string address) =>
         FindCatalogCompany(address)?.Company.PreferredFolder == ProFolder.Social;

@@ -42,7 +42,7 @@ public sealed partial class MailKitEmailConnection
             "MailboxPage",
             async client =>
             {
-                var folder = await OpenReadOnlyAsync(client, folderId, cancellationToken).ConfigureAwait(false);
+                var folder = await OpenFolderAsync(client, folderId, FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
                 var count = folder.Count;
                 var unread = count == 0
                     ? 0
@@ -65,12 +65,11 @@ public sealed partial class MailKitEmailConnection
                     .OrderByDescending(summary => summary.Index)
                     .Select(summary =>
                     {
-                        var sender = summary.Envelope?.From.Mailboxes.FirstOrDefault();
-                        var senderName = string.IsNullOrWhiteSpace(sender?.Name) ? sender?.Address : sender.Name;
+                        var (senderName, senderAddress) = DescribeSender(summary);
                         return new OrganizationMailboxMessage(
                             summary.UniqueId.Id,
-                            string.IsNullOrWhiteSpace(senderName) ? "(unknown sender)" : senderName,
-                            sender?.Address ?? string.Empty,
+                            senderName,
+                            senderAddress,
                             summary.Envelope?.Subject ?? string.Empty,
                             summary.InternalDate ?? summary.Envelope?.Date,
                             summary.Flags?.HasFlag(MessageFlags.Seen) == true);
@@ -95,7 +94,7 @@ public sealed partial class MailKitEmailConnection
             "MessagePreview",
             async client =>
             {
-                var folder = await OpenReadOnlyAsync(client, folderFullName, cancellationToken).ConfigureAwait(false);
+                var folder = await OpenFolderAsync(client, folderFullName, FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
                 if (folder.UidValidity != expectedUidValidity)
                 {
                     throw new OrganizationException(OrganizationFailureKind.MailboxChanged);
@@ -114,7 +113,7 @@ public sealed partial class MailKitEmailConnection
 
                 var bodyText = message.TextBody
                                ?? (message.HtmlBody is { } html ? HtmlToPlainText(html) : string.Empty);
-                return new OrganizationMessagePreview(folder.FullName, folder.UidValidity, messageUid, bodyText);
+                return new OrganizationMessagePreview(bodyText);
             },
             cancellationToken);
 
@@ -189,12 +188,13 @@ public sealed partial class MailKitEmailConnection
         }
     }
 
-    private static async Task<IMailFolder> OpenReadOnlyAsync(ImapClient client, string folderFullName, CancellationToken cancellationToken)
+    private static async Task<IMailFolder> OpenFolderAsync(
+        ImapClient client, string folderFullName, FolderAccess access, CancellationToken cancellationToken)
     {
         var folder = await client.GetFolderAsync(folderFullName, cancellationToken).ConfigureAwait(false);
-        if (!folder.IsOpen || folder.Access != FolderAccess.ReadOnly)
+        if (!folder.IsOpen || folder.Access != access)
         {
-            await folder.OpenAsync(FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
+            await folder.OpenAsync(access, cancellationToken).ConfigureAwait(false);
         }
 
         return folder;
@@ -226,6 +226,14 @@ public sealed partial class MailKitEmailConnection
         }
 
         return text.ToString().Trim();
+    }
+
+    /// <summary>The first sender's name (else its address, else "(unknown sender)") and address.</summary>
+    private static (string Name, string Address) DescribeSender(IMessageSummary summary)
+    {
+        var sender = summary.Envelope?.From.Mailboxes.FirstOrDefault();
+        var name = string.IsNullOrWhiteSpace(sender?.Name) ? sender?.Address : sender.Name;
+        return (string.IsNullOrWhiteSpace(name) ? "(unknown sender)" : name, sender?.Address ?? string.Empty);
     }
 
     private static string GetFolderDisplayName(ImapClient client, IMailFolder folder) =>

@@ -358,15 +358,13 @@ public sealed partial class MailKitEmailConnection
             return ProFolder.Personal;
         }
 
-        var headers = summary.Headers;
-        var precedence = headers?[HeaderId.Precedence]?.Trim().ToLowerInvariant();
-        if (headers is not null && (headers.Contains(HeaderId.ListId) || headers.Contains(HeaderId.ListUnsubscribe) || precedence == "list"))
+        if (IsListMail(summary))
         {
             return ProFolder.Newsletters;
         }
 
         var localPart = address.Split('@')[0];
-        var autoSubmitted = headers?[HeaderId.AutoSubmitted]?.Trim();
+        var autoSubmitted = summary.Headers?[HeaderId.AutoSubmitted]?.Trim();
         if (NotificationSenderPrefixes.Any(prefix => localPart.StartsWith(prefix, StringComparison.Ordinal))
             || (!string.IsNullOrEmpty(autoSubmitted) && !autoSubmitted.Equals("no", StringComparison.OrdinalIgnoreCase)))
         {
@@ -394,18 +392,17 @@ public sealed partial class MailKitEmailConnection
         var messages = inbox
             .Select(summary =>
             {
-                var sender = summary.Envelope?.From.Mailboxes.FirstOrDefault();
                 var reason = snapshot.UidValidity != uidValidity || !snapshot.Reasons.TryGetValue(summary.UniqueId.Id, out var known)
                     ? OrganizationInboxRemainderReason.ArrivedOrAppearedAfterScan
                     : summary.Flags?.HasFlag(MessageFlags.Deleted) == true
                         ? OrganizationInboxRemainderReason.DeletedFlagged
                         : known;
-                var senderName = string.IsNullOrWhiteSpace(sender?.Name) ? sender?.Address : sender.Name;
+                var (senderName, senderAddress) = DescribeSender(summary);
                 var subject = summary.Envelope?.Subject;
                 return new OrganizationInboxRemainderMessage(
                     summary.UniqueId.Id,
-                    string.IsNullOrWhiteSpace(senderName) ? "(unknown sender)" : senderName,
-                    sender?.Address ?? string.Empty,
+                    senderName,
+                    senderAddress,
                     string.IsNullOrWhiteSpace(subject) ? "(no subject)" : subject,
                     summary.InternalDate ?? summary.Envelope?.Date,
                     reason);

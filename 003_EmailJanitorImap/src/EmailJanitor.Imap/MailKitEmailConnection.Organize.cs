@@ -235,7 +235,7 @@ public sealed partial class MailKitEmailConnection
         IList<UniqueId> uids,
         CancellationToken cancellationToken)
     {
-        var source = await OpenReadWriteAsync(client, folderFullName, cancellationToken).ConfigureAwait(false);
+        var source = await OpenFolderAsync(client, folderFullName, FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
         if (source.UidValidity != expectedUidValidity)
         {
             return null;
@@ -304,7 +304,7 @@ public sealed partial class MailKitEmailConnection
         }
 
         var candidate = item.Request.Candidate;
-        var source = await OpenReadWriteAsync(client, candidate.FolderFullName, cancellationToken).ConfigureAwait(false);
+        var source = await OpenFolderAsync(client, candidate.FolderFullName, FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
         if (source.UidValidity != candidate.FolderUidValidity)
         {
             throw new OrganizationException(OrganizationFailureKind.MailboxChanged);
@@ -341,7 +341,7 @@ public sealed partial class MailKitEmailConnection
     /// <summary>Without a COPYUID answer: the one message above the destination's earlier UIDNEXT whose identity is the moved one's.</summary>
     private static async Task<bool> VerifyBySearchAsync(ImapClient client, OrganizationMoveWorkItem item, CancellationToken cancellationToken)
     {
-        var destination = await OpenReadOnlyAsync(client, item.DestinationFolderFullName, cancellationToken).ConfigureAwait(false);
+        var destination = await OpenFolderAsync(client, item.DestinationFolderFullName, FolderAccess.ReadOnly, cancellationToken).ConfigureAwait(false);
         if (destination.UidValidity != item.DestinationUidValidity || item.DestinationUidFloor is not { } floor)
         {
             return false;
@@ -384,7 +384,7 @@ public sealed partial class MailKitEmailConnection
             return 0;
         }
 
-        var bills = await OpenReadWriteAsync(client, newBills.First().DestinationFolderFullName, cancellationToken).ConfigureAwait(false);
+        var bills = await OpenFolderAsync(client, newBills.First().DestinationFolderFullName, FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
         var newUids = newBills.Select(bill => bill.DestinationMessageUid).ToHashSet();
         var fromSender = await bills.SearchAsync(SearchQuery.FromContains(senderAddress), cancellationToken).ConfigureAwait(false);
         if (fromSender.Count == 0)
@@ -444,16 +444,5 @@ public sealed partial class MailKitEmailConnection
                 .ConfigureAwait(false);
             return null;
         }
-    }
-
-    private static async Task<IMailFolder> OpenReadWriteAsync(ImapClient client, string folderFullName, CancellationToken cancellationToken)
-    {
-        var folder = await client.GetFolderAsync(folderFullName, cancellationToken).ConfigureAwait(false);
-        if (!folder.IsOpen || folder.Access != FolderAccess.ReadWrite)
-        {
-            await folder.OpenAsync(FolderAccess.ReadWrite, cancellationToken).ConfigureAwait(false);
-        }
-
-        return folder;
     }
 }

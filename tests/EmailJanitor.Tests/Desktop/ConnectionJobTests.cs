@@ -7,13 +7,10 @@ namespace EmailJanitor.Tests.Desktop;
 /// <summary>The Connection page's jobs through ConnectionViewModel, against the Dovecot test server.</summary>
 public sealed class ConnectionJobTests
 {
-    private static Task<(string EmailAddress, string Password)> NewAccountAsync() =>
-        Task.FromResult(TestImapServer.CreateAccount());
-
     [Fact]
     public async Task Connect_GmailAccount_IsConnectedSavedAndListed()
     {
-        var (address, password) = await NewAccountAsync();
+        var (address, password) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
 
         await desktop.ConnectAsync(address, password);
@@ -30,7 +27,7 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task Connect_WrongAppPassword_ShowsTheCredentialsMessageAndSavesNothing()
     {
-        var (address, _) = await NewAccountAsync();
+        var (address, _) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
 
         await desktop.ConnectAsync(address, "not-the-app-password");
@@ -57,7 +54,7 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task Disconnect_ReturnsToTheConnectionPageReadyToReconnect()
     {
-        var (address, password) = await NewAccountAsync();
+        var (address, password) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
         await desktop.ConnectAsync(address, password);
         desktop.Shell.ShowBasicCleanCommand.Execute(null);
@@ -92,8 +89,8 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task SavedAccounts_AddAnotherThenRemoveIt()
     {
-        var (first, firstPassword) = await NewAccountAsync();
-        var (second, secondPassword) = await NewAccountAsync();
+        var (first, firstPassword) = TestImapServer.CreateAccount();
+        var (second, secondPassword) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
         await desktop.ConnectAsync(first, firstPassword);
 
@@ -122,8 +119,8 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task SavedAccounts_UseSwitchesTheConnectionToTheSelectedAccount()
     {
-        var (first, firstPassword) = await NewAccountAsync();
-        var (second, secondPassword) = await NewAccountAsync();
+        var (first, firstPassword) = TestImapServer.CreateAccount();
+        var (second, secondPassword) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
         await desktop.ConnectAsync(first, firstPassword);
         await DesktopShell.RunAsync(desktop.Shell.AddAnotherAccountCommand);
@@ -143,7 +140,7 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task SavedAccounts_LeavingOneOutOfOrganizationIsStored()
     {
-        var (address, password) = await NewAccountAsync();
+        var (address, password) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
         await desktop.ConnectAsync(address, password);
         var account = Assert.Single(desktop.Shell.SavedAccounts);
@@ -164,7 +161,7 @@ public sealed class ConnectionJobTests
     [Fact]
     public async Task Navigation_SwitchesPagesAndKeepsOrganizationBehindPro()
     {
-        var (address, password) = await NewAccountAsync();
+        var (address, password) = TestImapServer.CreateAccount();
         await using var desktop = new DesktopShell();
         await desktop.Shell.InitializeAsync();
         Assert.True(desktop.Shell.IsConnectionPage);

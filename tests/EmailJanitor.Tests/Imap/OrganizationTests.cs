@@ -1,4 +1,5 @@
 using EmailJanitor.Abstractions;
+using EmailJanitor.Desktop.Services;
 using EmailJanitor.Tests.Support;
 using MailKit;
 using MimeKit;
@@ -20,7 +21,7 @@ public sealed class OrganizationTests
     {
         var account = ImapTestAccount.Create();
         var uids = await PrepareInboxAsync(account);
-        var identities = new InMemoryKnownCompanySenderIdentityStore();
+        var identities = new LocalKnownCompanySenderIdentityStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "known-company-senders.json"));
         await using var connection = await account.ConnectAsync(identities);
         var progress = new RecordingProgress<OrganizationScanProgress>();
 
@@ -48,7 +49,7 @@ public sealed class OrganizationTests
         var bill = Assert.Single(scan.Candidates, candidate => candidate.ProposedFolder == ProFolder.Bills);
         Assert.Equal(("INBOX", uids[0], connection.CurrentAccount!.SessionId), (bill.FolderFullName, bill.MessageUid, bill.SessionId));
         Assert.True(bill.FolderUidValidity > 0);
-        Assert.Equal("Verizon", identities.Identities["billing@verizon.com"].CompanyName);
+        Assert.Equal("Verizon", (await identities.LoadAsync(CancellationToken.None))["billing@verizon.com"].CompanyName);
         Assert.Equal(
             [OrganizationScanPhase.SenderProtection, OrganizationScanPhase.InboxClassification, OrganizationScanPhase.ContentRuleFolders, OrganizationScanPhase.InboxRemainder],
             progress.Reports.Select(report => report.Phase).Distinct());

@@ -1,4 +1,5 @@
 using EmailJanitor.Abstractions;
+using EmailJanitor.Desktop.Services;
 using EmailJanitor.Imap;
 using MailKit;
 using MailKit.Net.Imap;
@@ -26,7 +27,7 @@ public sealed class ImapTestAccount
     public static ImapTestAccount Create() => new(TestImapServer.CreateAccount("gmail.com"));
 
     public static MailKitEmailConnection NewConnection(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null) =>
-        new(new UnconfiguredOAuthTokenProvider(), new DiscardingDiagnosticLog(), knownCompanySenderIdentityStore);
+        new(new NotConfiguredEmailOAuthTokenProvider(), new DiscardingDiagnosticLog(), knownCompanySenderIdentityStore);
 
     public async Task<MailKitEmailConnection> ConnectAsync(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null)
     {
@@ -107,18 +108,6 @@ public sealed class ImapTestAccount
         }
 
         return message;
-    }
-
-    private sealed class UnconfiguredOAuthTokenProvider : IEmailOAuthTokenProvider
-    {
-        public bool IsConfigured(EmailOAuthProvider provider) => false;
-
-        public Task<OAuthAccessToken> AcquireAccessTokenAsync(
-            EmailOAuthProvider provider, string emailAddress, bool allowInteractive, CancellationToken cancellationToken) =>
-            throw new EmailOAuthException(EmailOAuthFailureKind.NotConfigured, "No OAuth provider is configured in the tests.");
-
-        public Task RemoveAccountAsync(EmailOAuthProvider provider, string emailAddress, CancellationToken cancellationToken) =>
-            Task.CompletedTask;
     }
 
     private sealed class DiscardingDiagnosticLog : IInternalDiagnosticLog

@@ -9,7 +9,6 @@ namespace EmailJanitor.Tests.Support;
 public static class TestImapServer
 {
     public const int ImapsPort = 10993;
-    public const int ImapPort = 10143;
 
     private static readonly object Gate = new();
 

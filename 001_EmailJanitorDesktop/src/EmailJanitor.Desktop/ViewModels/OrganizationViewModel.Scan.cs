@@ -6,17 +6,7 @@ namespace EmailJanitor.Desktop.ViewModels;
 
 public sealed partial class OrganizationViewModel
 {
-    private bool CanScan() => IsAvailable
-        && !IsBusy
-        && !IsAnyDialogOpen
-        && State is OrganizationUiState.Ready or OrganizationUiState.Empty or OrganizationUiState.Completed or OrganizationUiState.Error
-        && !IsCustomFolderLoading
-        && !IsCustomFolderSaving
-        && !IsCustomFolderDeleting
-        && !IsDailyCutoffLoading
-        && !IsDailyCutoffSaving
-        && !IsDailyScheduleLoading
-        && !IsDailyScheduleSaving;
+    private bool CanScan() => CanStartScheduledScanNow;
 
     /// <summary>
     /// Before an account's first Organization scan the one-time safety notice is
