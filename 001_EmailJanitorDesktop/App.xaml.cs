@@ -27,8 +27,6 @@ public partial class App : Application
         var diagnosticLog = new LocalInternalDiagnosticLog();
         _diagnosticLog = diagnosticLog;
         DispatcherUnhandledException += OnDispatcherUnhandledException;
-        TaskScheduler.UnobservedTaskException += (_, args) =>
-            _ = diagnosticLog.WriteExceptionAsync("UnhandledException", "A background task failed unobserved.", args.Exception);
 
         var oauthTokenProvider = new NotConfiguredEmailOAuthTokenProvider();
         var licenseService = new UnavailableProLicenseService();

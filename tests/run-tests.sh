@@ -5,7 +5,7 @@
 #   bash tests/run-tests.sh CMD ARGS...  -> runs CMD ARGS... instead
 #
 # Runs the command next to a private, throw-away Dovecot IMAP server (must run as root):
-#   - imaps on 127.0.0.1:10993, plain/STARTTLS imap on 127.0.0.1:10143
+#   - imaps on 127.0.0.1:10993 and 993, plain/STARTTLS imap on 127.0.0.1:10143
 #   - certificate for imap.gmail.com / imap.mail.yahoo.com / localhost, signed by a test CA
 #     that is added to the system trust store; both host names point to 127.0.0.1 in /etc/hosts.
 #     The test CA's revocation list is served on localhost:10080 (named in the certificate),
@@ -15,8 +15,7 @@
 #     $EMAILJANITOR_TEST_IMAP_USERS (Dovecot rereads it at each login, no restart needed).
 #     Append each line with a single write. Dovecot checks the file at most once per second,
 #     so a login in the same second as an earlier login may not see the new line yet:
-#     retry a failed first login (or wait ~1.1 s after appending).
-# Set KEEP_IMAP_DIR=1 to keep the temp dir (config, log, maildirs) for debugging.
+#     wait ~1.1 s after appending.
 set -euo pipefail
 
 IMAPS_PORT=10993
@@ -42,34 +41,27 @@ if [ ${#missing[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}" </dev/null
 fi
 
+# A run killed before its cleanup may have left its servers on the ports: refuse rather than
+# reuse or stop them (only one run of this script fits on a machine).
+port_open() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
+for port in $IMAPS_PORT $IMAP_PORT 993 $CRL_PORT; do
+  if port_open "$port"; then die "port $port is in use (another run of this script, or one killed before its cleanup)"; fi
+done
+
 # --- 2. Private temp dir -------------------------------------------------------------------
 DIR="$(mktemp -d /tmp/emailjanitor-imap.XXXXXX)"
 chmod 755 "$DIR"                      # user nobody must be able to traverse it
 DOVECOT_PID=""
 CRL_PID=""
 
-# Direct child PIDs of $1 (dovecot's worker processes).
-child_pids() {
-  awk -v p="$1" '/^PPid:/ && $2 == p { split(FILENAME, f, "/"); print f[3] }' /proc/[0-9]*/status 2>/dev/null || true
-}
-
 cleanup() {
   local rc=$?
   [ -z "$CRL_PID" ] || kill -TERM "$CRL_PID" 2>/dev/null || true
-  if [ -n "$DOVECOT_PID" ] && kill -0 "$DOVECOT_PID" 2>/dev/null; then
-    local children
-    children=$(child_pids "$DOVECOT_PID")
-    kill -TERM "$DOVECOT_PID" 2>/dev/null || true
-    for _ in $(seq 50); do kill -0 "$DOVECOT_PID" 2>/dev/null || break; sleep 0.1; done
-    # Still there after 5 s: force it, and its worker processes, down.
-    kill -KILL "$DOVECOT_PID" $children 2>/dev/null || true
+  if [ -n "$DOVECOT_PID" ]; then
+    kill -TERM "$DOVECOT_PID" 2>/dev/null || true   # the master stops its own worker processes
     wait "$DOVECOT_PID" 2>/dev/null || true
   fi
-  if [ "${KEEP_IMAP_DIR:-0}" = 1 ]; then
-    log "keeping $DIR"
-  else
-    rm -rf "$DIR"
-  fi
+  rm -rf "$DIR"
   exit "$rc"
 }
 trap cleanup EXIT
@@ -127,11 +119,6 @@ for host in imap.gmail.com imap.mail.yahoo.com; do
 done
 
 # --- 5. Dovecot config (absolute paths; Dovecot does not expand shell variables) ----------
-failure_delay=""
-if doveconf -c /dev/null -d 2>/dev/null | grep -q '^auth_failure_delay '; then
-  failure_delay="auth_failure_delay = 0"   # fast wrong-password tests
-fi
-
 cat >"$DIR/dovecot.conf" <<EOF
 base_dir = $DIR/run
 state_dir = $DIR/state
@@ -148,7 +135,7 @@ ssl_min_protocol = TLSv1.2
 disable_plaintext_auth = no
 auth_mechanisms = plain login
 auth_verbose = yes
-$failure_delay
+auth_failure_delay = 0
 first_valid_uid = 100
 
 passdb {
@@ -231,56 +218,9 @@ janitor.test@yahoo.com:{PLAIN}app-password-yahoo:65534:65534::$DIR/home/janitor.
 EOF
 chmod 644 "$DIR/users"   # the auth process (user dovecot) reads it; tests (root) append to it
 
-# --- 7. Free the ports (stale run?), start Dovecot, wait for it ----------------------------
-port_open() { (exec 3<>"/dev/tcp/127.0.0.1/$1") 2>/dev/null; }
-
-# PIDs holding a listening TCP socket on port $1 (read from /proc, no ss/lsof needed)
-port_pids() {
-  local hexport inode
-  hexport=$(printf '%04X' "$1")
-  for inode in $(awk -v p=":$hexport" '$4 == "0A" && substr($2, length($2) - 4) == p { print $10 }' \
-                   /proc/net/tcp /proc/net/tcp6 2>/dev/null | sort -u); do
-    find /proc/[0-9]*/fd -maxdepth 1 -lname "socket:\[$inode\]" 2>/dev/null | cut -d/ -f3
-  done | sort -u
-}
-
-# A port still busy (e.g. after a killed run) is freed only if a dovecot started with a
-# config under /tmp holds it; anything else (e.g. a system dovecot) is an error.
-for port in $IMAPS_PORT $IMAP_PORT; do
-  port_open "$port" || continue
-  killed=0
-  for pid in $(port_pids "$port"); do
-    # Listener sockets are shared with the workers (imap-login); go up to the dovecot master.
-    master=$pid
-    [ "$(cat "/proc/$master/comm" 2>/dev/null)" = dovecot ] \
-      || master=$(awk '/^PPid:/ { print $2 }' "/proc/$pid/status" 2>/dev/null || true)
-    [ -n "$master" ] && [ "$(cat "/proc/$master/comm" 2>/dev/null)" = dovecot ] || continue
-    cmdline=$(tr '\0' ' ' <"/proc/$master/cmdline" 2>/dev/null || true)
-    [[ "$cmdline" =~ -c\ /tmp/[^\ ]*dovecot\.conf ]] || continue
-    log "stopping stale test dovecot (PID $master: $cmdline) holding port $port"
-    children=$(child_pids "$master")
-    kill -TERM "$master" 2>/dev/null || true
-    for _ in $(seq 50); do kill -0 "$master" 2>/dev/null || break; sleep 0.1; done
-    kill -KILL "$master" $children 2>/dev/null || true
-    killed=1
-    # Its temp dir was left behind too (the run was killed before its cleanup).
-    stale_dir=$(sed -E 's#.*-c (/tmp/emailjanitor-imap\.[^/ ]+)/dovecot\.conf.*#\1#;t;d' <<<"$cmdline")
-    [ -z "$stale_dir" ] || rm -rf "$stale_dir"
-  done
-  if [ "$killed" = 1 ]; then
-    for _ in $(seq 50); do port_open "$port" || break; sleep 0.1; done
-  fi
-  if port_open "$port"; then
-    die "port $port is in use by something other than a stale test dovecot:$(
-      for pid in $(port_pids "$port"); do
-        printf ' [PID %s: %s]' "$pid" "$(tr '\0' ' ' <"/proc/$pid/cmdline" 2>/dev/null)"
-      done)"
-  fi
-done
-
+# --- 7. Start Dovecot, wait for it --------------------------------------------------------
 dovecot -F -c "$DIR/dovecot.conf" </dev/null >>"$DIR/dovecot.out" 2>&1 &
 DOVECOT_PID=$!
-echo "$DOVECOT_PID" >"$DIR/dovecot.pid"
 
 # Ready = imaps port open and the plain port sends the "* OK" greeting (login + auth are up).
 imap_ready() {
@@ -300,12 +240,9 @@ fi
 log "dovecot running (PID $DOVECOT_PID, dir $DIR)"
 
 # --- 8. Environment for the tests ---------------------------------------------------------
-export EMAILJANITOR_TEST_IMAP_DIR="$DIR"
 export EMAILJANITOR_TEST_IMAP_USERS="$DIR/users"
 export EMAILJANITOR_TEST_DOVECOT_CONF="$DIR/dovecot.conf"
 export EMAILJANITOR_TEST_IMAP_HOME="$DIR/home"
-export EMAILJANITOR_TEST_IMAPS_PORT="$IMAPS_PORT"
-export EMAILJANITOR_TEST_IMAP_PORT="$IMAP_PORT"
 
 # --- 9. Run the tests ---------------------------------------------------------------------
 cd "$REPO_ROOT"
