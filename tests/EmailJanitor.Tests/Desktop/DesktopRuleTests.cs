@@ -160,6 +160,29 @@ public sealed class DesktopRuleTests
         }
     }
 
+    [Fact]
+    public async Task KnownCompanySenderStore_AnUpsertWhileTheFileIsLockedKeepsTheSavedSenders()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"known-company-senders-{Guid.NewGuid():N}.json");
+        try
+        {
+            var store = new LocalKnownCompanySenderIdentityStore(path);
+            await store.UpsertAsync([new KnownCompanySenderIdentity("billing@verizon.com", "Verizon", "Verizon", null, "Telecom", DateTimeOffset.UtcNow)], default);
+
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                await Assert.ThrowsAnyAsync<IOException>(() => store.UpsertAsync(
+                    [new KnownCompanySenderIdentity("billing@xfinity.com", "Xfinity", "Comcast", null, "Telecom", DateTimeOffset.UtcNow)], default));
+            }
+
+            Assert.Equal(["billing@verizon.com"], (await store.LoadAsync(default)).Keys);
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
     private static OrganizationRunStatistics Run(int organized, int trashed, params (string Destination, int Count)[] destinations)
         => new(
             Guid.NewGuid(),

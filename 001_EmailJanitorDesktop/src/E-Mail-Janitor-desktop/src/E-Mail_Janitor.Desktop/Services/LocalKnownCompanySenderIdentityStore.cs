@@ -32,7 +32,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
         try
         {
             var values = new Dictionary<string, KnownCompanySenderIdentity>(
-                await ReadCoreAsync(cancellationToken).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase);
+                await ReadCoreAsync(cancellationToken, forUpdate: true).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase);
             foreach (var identity in identities)
             {
                 var normalized = NormalizeAddress(identity.SenderAddress);
@@ -68,7 +68,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
         finally { _gate.Release(); }
     }
 
-    private async Task<IReadOnlyDictionary<string, KnownCompanySenderIdentity>> ReadCoreAsync(CancellationToken cancellationToken)
+    private async Task<IReadOnlyDictionary<string, KnownCompanySenderIdentity>> ReadCoreAsync(CancellationToken cancellationToken, bool forUpdate = false)
     {
         if (!File.Exists(_storePath)) return new Dictionary<string, KnownCompanySenderIdentity>(StringComparer.OrdinalIgnoreCase);
         try
@@ -84,7 +84,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
                 .ToDictionary(group => group.Key, group => group.OrderByDescending(item => item.ConfirmedAtUtc).First(), StringComparer.OrdinalIgnoreCase);
         }
         catch (JsonException) { return new Dictionary<string, KnownCompanySenderIdentity>(StringComparer.OrdinalIgnoreCase); }
-        catch (IOException) { return new Dictionary<string, KnownCompanySenderIdentity>(StringComparer.OrdinalIgnoreCase); }
+        catch (IOException) when (!forUpdate) { return new Dictionary<string, KnownCompanySenderIdentity>(StringComparer.OrdinalIgnoreCase); }
     }
 
     private static string NormalizeAddress(string value)
