@@ -253,14 +253,12 @@ public sealed partial class OrganizationViewModel
     {
         IsCustomFolderStatusError = false;
         CustomFolderStatus = string.Empty;
-        OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
     }
 
     private void SetCustomFolderStatus(string message, bool isError)
     {
         IsCustomFolderStatusError = isError;
         CustomFolderStatus = message;
-        OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
     }
 
     private void ResetDestinationOptions() => ApplyCustomFolderNames([]);

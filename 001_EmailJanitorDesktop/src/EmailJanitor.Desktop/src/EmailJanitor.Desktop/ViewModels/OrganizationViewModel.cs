@@ -206,6 +206,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             if (SetProperty(ref _customFolderStatus, value))
             {
                 OnPropertyChanged(nameof(HasCustomFolderStatus));
+                OnPropertyChanged(nameof(IsCustomFolderStatusSuccess));
             }
         }
     }
