@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Windows;
 using System.Threading;
 using System.Threading.Tasks;
@@ -250,6 +251,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         var verifiedRestoreReceipts = new Dictionary<Guid, OrganizationMovedMessageReceipt>();
         OrganizationFailureKind? lastFailure = null;
         var processedBeforeGroup = 0;
+        ExceptionDispatchInfo? interruption = null;
 
         try
         {
@@ -266,54 +268,63 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                     item.Target.DisplayName))
                 .ToArray();
 
-            foreach (var group in restoreGroups)
+            // Restores that the server already confirmed are applied below even when a later group is
+            // stopped or fails; the interruption is raised again after that.
+            try
             {
-                _operationCancellation.Token.ThrowIfCancellationRequested();
-                var groupItems = group.ToArray();
-                var groupBase = processedBeforeGroup;
-                var progress = new DispatcherProgress<OrganizationMoveProgress>(Dispatcher.CurrentDispatcher, update =>
+                foreach (var group in restoreGroups)
                 {
-                    var overallProcessed = Math.Min(UndoTotal, groupBase + update.EffectiveProcessed);
-                    var overallVerified = Math.Min(UndoTotal, groupBase + update.EffectiveVerified);
-                    UndoStatus = update.State == OrganizationMoveProgressState.Verifying
-                        ? $"Verifying restored mail on the server · {overallVerified:N0} of {UndoTotal:N0} checked"
-                        : $"Restoring mail to its previous folder · {overallProcessed:N0} of {UndoTotal:N0} processed; server confirmation pending";
-                });
-                var batch = groupItems
-                    .Select(item => OrganizationMoveRequest.CreateRestore(
-                        item.Message.Receipt.CreateCurrentSourceCandidate(),
-                        item.Target.FolderFullName,
-                        item.Target.DisplayName))
-                    .ToArray();
+                    _operationCancellation.Token.ThrowIfCancellationRequested();
+                    var groupItems = group.ToArray();
+                    var groupBase = processedBeforeGroup;
+                    var progress = new DispatcherProgress<OrganizationMoveProgress>(Dispatcher.CurrentDispatcher, update =>
+                    {
+                        var overallProcessed = Math.Min(UndoTotal, groupBase + update.EffectiveProcessed);
+                        var overallVerified = Math.Min(UndoTotal, groupBase + update.EffectiveVerified);
+                        UndoStatus = update.State == OrganizationMoveProgressState.Verifying
+                            ? $"Verifying restored mail on the server · {overallVerified:N0} of {UndoTotal:N0} checked"
+                            : $"Restoring mail to its previous folder · {overallProcessed:N0} of {UndoTotal:N0} processed; server confirmation pending";
+                    });
+                    var batch = groupItems
+                        .Select(item => OrganizationMoveRequest.CreateRestore(
+                            item.Message.Receipt.CreateCurrentSourceCandidate(),
+                            item.Target.FolderFullName,
+                            item.Target.DisplayName))
+                        .ToArray();
 
-                var result = await _organizationService.OrganizeAsync(batch, progress, _operationCancellation.Token);
-                var verifiedMoves = result.VerifiedMoves
-                    ?.Where(move => result.MovedCandidateIds.Contains(move.CandidateId))
-                    .ToArray()
-                    ?? [];
+                    var result = await _organizationService.OrganizeAsync(batch, progress, _operationCancellation.Token);
+                    var verifiedMoves = result.VerifiedMoves
+                        ?.Where(move => result.MovedCandidateIds.Contains(move.CandidateId))
+                        .ToArray()
+                        ?? [];
 
-                // A result proves which candidates were restored only when this exact
-                // group's verified receipt count agrees with the service result. Every
-                // receipted candidate must also belong to the completed run; anything
-                // else is treated as a result mismatch, not as a partial success.
-                if (verifiedMoves.Length != result.Moved
-                    || verifiedMoves.Any(move => !messagesById.ContainsKey(move.CandidateId)))
-                {
-                    lastFailure = OrganizationFailureKind.ConnectionLost;
-                    break;
+                    // A result proves which candidates were restored only when this exact
+                    // group's verified receipt count agrees with the service result. Every
+                    // receipted candidate must also belong to the completed run; anything
+                    // else is treated as a result mismatch, not as a partial success.
+                    if (verifiedMoves.Length != result.Moved
+                        || verifiedMoves.Any(move => !messagesById.ContainsKey(move.CandidateId)))
+                    {
+                        lastFailure = OrganizationFailureKind.ConnectionLost;
+                        break;
+                    }
+
+                    foreach (var move in verifiedMoves)
+                        verifiedRestoreReceipts[move.CandidateId] = move;
+
+                    processedBeforeGroup += groupItems.Length;
+                    UndoCompleted = verifiedRestoreReceipts.Count;
+
+                    if (!result.Succeeded || result.Moved != groupItems.Length)
+                    {
+                        lastFailure = result.FailureKind ?? OrganizationFailureKind.ConnectionLost;
+                        break;
+                    }
                 }
-
-                foreach (var move in verifiedMoves)
-                    verifiedRestoreReceipts[move.CandidateId] = move;
-
-                processedBeforeGroup += groupItems.Length;
-                UndoCompleted = verifiedRestoreReceipts.Count;
-
-                if (!result.Succeeded || result.Moved != groupItems.Length)
-                {
-                    lastFailure = result.FailureKind ?? OrganizationFailureKind.ConnectionLost;
-                    break;
-                }
+            }
+            catch (Exception exception)
+            {
+                interruption = ExceptionDispatchInfo.Capture(exception);
             }
 
             if (verifiedRestoreReceipts.Count > 0)
@@ -342,6 +353,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             UndoCompleted = verifiedRestoreReceipts.Count;
             RaiseUndoAvailabilityChanged();
             OnRunMessageSelectionChanged();
+            interruption?.Throw();
 
             if (verifiedRestoreReceipts.Count == selectedMessages.Length)
             {
