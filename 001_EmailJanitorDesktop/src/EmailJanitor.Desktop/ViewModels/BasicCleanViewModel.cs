@@ -415,7 +415,7 @@ public sealed class BasicCleanViewModel : ObservableObject, IAsyncDisposable
         _lifetime.Dispose();
     }
 
-    private bool CanScan() => IsAvailable && !IsBusy
+    private bool CanScan() => IsAvailable && !IsBusy && _operationCancellation is null
         && State is BasicCleanUiState.Ready or BasicCleanUiState.Empty or BasicCleanUiState.Completed or BasicCleanUiState.Error
         && BuildOptions().AnyEnabled;
 
