@@ -79,7 +79,7 @@ public sealed partial class MailKitEmailConnection : IEmailConnection, IAsyncDis
                         replacement,
                         request,
                         startContinuousRecovery: false,
-                        attempt.Token)
+                        attempt)
                     .ConfigureAwait(false);
                 var reconnectedClient = replacement;
                 _client = reconnectedClient;

@@ -62,7 +62,7 @@ public sealed partial class MailKitEmailConnection
                     ToSocketOptions(request.Endpoint.Encryption),
                     attempt.Token)
                 .ConfigureAwait(false);
-            await AuthenticateClientAsync(client, request, startContinuousRecovery: true, attempt.Token)
+            await AuthenticateClientAsync(client, request, startContinuousRecovery: true, attempt)
                 .ConfigureAwait(false);
         }
         catch (Exception exception)
@@ -176,23 +176,35 @@ public sealed partial class MailKitEmailConnection
         ImapClient client,
         ConnectionRequest request,
         bool startContinuousRecovery,
-        CancellationToken cancellationToken)
+        CancellationTokenSource attempt)
     {
         var emailAddress = request.EmailAddress.Trim();
         if (request.AuthenticationMethod == EmailAuthenticationMethod.OAuth2)
         {
+            // An interactive sign-in waits on the user, not the server: the connect timeout starts again after it.
+            var interactive = startContinuousRecovery && request.AllowInteractiveOAuth;
+            if (interactive)
+            {
+                attempt.CancelAfter(Timeout.InfiniteTimeSpan);
+            }
+
             var token = await _oauthTokenProvider.AcquireAccessTokenAsync(
                     request.OAuthProvider,
                     emailAddress,
-                    startContinuousRecovery && request.AllowInteractiveOAuth,
-                    cancellationToken)
+                    interactive,
+                    attempt.Token)
                 .ConfigureAwait(false);
-            await client.AuthenticateAsync(new SaslMechanismOAuth2(emailAddress, token.AccessToken), cancellationToken)
+            if (interactive)
+            {
+                attempt.CancelAfter(ConnectTimeout);
+            }
+
+            await client.AuthenticateAsync(new SaslMechanismOAuth2(emailAddress, token.AccessToken), attempt.Token)
                 .ConfigureAwait(false);
             return;
         }
 
-        await client.AuthenticateAsync(emailAddress, request.AppPassword, cancellationToken).ConfigureAwait(false);
+        await client.AuthenticateAsync(emailAddress, request.AppPassword, attempt.Token).ConfigureAwait(false);
     }
 
     private static bool IsRecoverableReconnectAttemptFailure(Exception exception, CancellationToken cancellationToken) =>

@@ -41,4 +41,32 @@ public sealed class ConnectionTests
         Assert.False(connection.IsConnected);
         Assert.Null(connection.CurrentAccount);
     }
+
+    [Fact]
+    public async Task An_interactive_sign_in_that_outlasts_the_connect_timeout_is_not_reported_as_timed_out()
+    {
+        var account = ImapTestAccount.Create();
+        await using var connection = ImapTestAccount.NewConnection(oauthTokenProvider: new SlowSignIn());
+
+        var result = await connection.ConnectAsync(
+            account.Request with { AuthenticationMethod = EmailAuthenticationMethod.OAuth2, OAuthProvider = EmailOAuthProvider.Google, AllowInteractiveOAuth = true },
+            CancellationToken.None);
+
+        Assert.Equal(ConnectionFailureKind.OAuthSignInCancelled, result.FailureKind);
+    }
+
+    /// <summary>A user who closes the sign-in prompt after 31 seconds, longer than the connect timeout.</summary>
+    private sealed class SlowSignIn : IEmailOAuthTokenProvider
+    {
+        public bool IsConfigured(EmailOAuthProvider provider) => true;
+
+        public async Task<OAuthAccessToken> AcquireAccessTokenAsync(
+            EmailOAuthProvider provider, string emailAddress, bool allowInteractive, CancellationToken cancellationToken)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(31), cancellationToken);
+            throw new EmailOAuthException(EmailOAuthFailureKind.UserCancelled, "The sign-in window was closed.");
+        }
+
+        public Task RemoveAccountAsync(EmailOAuthProvider provider, string emailAddress, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
 }

@@ -26,8 +26,9 @@ public sealed class ImapTestAccount
 
     public static ImapTestAccount Create() => new(TestImapServer.CreateAccount("gmail.com"));
 
-    public static MailKitEmailConnection NewConnection(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null) =>
-        new(new NotConfiguredEmailOAuthTokenProvider(), new DiscardingDiagnosticLog(), knownCompanySenderIdentityStore);
+    public static MailKitEmailConnection NewConnection(
+        IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null, IEmailOAuthTokenProvider? oauthTokenProvider = null) =>
+        new(oauthTokenProvider ?? new NotConfiguredEmailOAuthTokenProvider(), new DiscardingDiagnosticLog(), knownCompanySenderIdentityStore);
 
     public async Task<MailKitEmailConnection> ConnectAsync(IKnownCompanySenderIdentityStore? knownCompanySenderIdentityStore = null)
     {
