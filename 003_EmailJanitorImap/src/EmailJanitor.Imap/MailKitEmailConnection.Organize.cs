@@ -169,7 +169,7 @@ public sealed partial class MailKitEmailConnection
                         verified.IsTrashDestination);
                     receipts.Add(receipt);
                     destinationCounts[receipt.DestinationDisplayName] = destinationCounts.GetValueOrDefault(receipt.DestinationDisplayName) + 1;
-                    if (request.DestinationFolder == ProFolder.Bills)
+                    if (request.DestinationFolder == ProFolder.Bills && receipt.SenderAddress.Length > 0)
                     {
                         billsBySender.TryAdd(receipt.SenderAddress, []);
                         billsBySender[receipt.SenderAddress].Add(receipt);
@@ -210,6 +210,10 @@ public sealed partial class MailKitEmailConnection
         catch (ImapCommandException)
         {
             failureKind = OrganizationFailureKind.ServerUnavailable;
+        }
+        catch (Exception)
+        {
+            failureKind = OrganizationFailureKind.Unexpected;
         }
 
         try

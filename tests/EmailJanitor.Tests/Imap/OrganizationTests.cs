@@ -222,6 +222,23 @@ public sealed class OrganizationTests
         Assert.Contains("Last year's bill", await account.SubjectsAsync("Archive"));
     }
 
+    [Fact]
+    public async Task A_bill_without_a_sender_address_moves_to_bills_without_a_failure()
+    {
+        var account = ImapTestAccount.Create();
+        var unsigned = ImapTestAccount.Message("billing@verizon.com", "Statement attached");
+        unsigned.From.Clear();
+        var uids = await account.AppendAsync(null, ImapTestAccount.Message("billing@verizon.com", "Your bill is ready"), unsigned);
+        await using var connection = await account.ConnectAsync();
+        var scan = await connection.ScanForOrganizationAsync(OrganizationScanOptions.Default, null, CancellationToken.None);
+        var senderless = Relocated(Assert.Single(scan.Candidates), uidOffset: uids[1] - uids[0], senderAddress: string.Empty);
+
+        var result = await connection.OrganizeAsync([new OrganizationMoveRequest(senderless, ProFolder.Bills)], null, CancellationToken.None);
+
+        Assert.Equal(((OrganizationFailureKind?)null, 1), (result.FailureKind, result.Moved));
+        Assert.Equal(["Statement attached"], await account.SubjectsAsync("Bills"));
+    }
+
     /// <summary>
     /// The Inbox that the scan sorts: a catalogue company's bill (its UID first), a newsletter, a content-rule match,
     /// a current-day message, a protected sender's mail, a junk promotion and a message that fits no rule.
@@ -249,7 +266,8 @@ public sealed class OrganizationTests
         return message;
     }
 
-    private static OrganizationCandidate Relocated(OrganizationCandidate candidate, uint uidValidityOffset = 0, uint uidOffset = 0) =>
+    private static OrganizationCandidate Relocated(
+        OrganizationCandidate candidate, uint uidValidityOffset = 0, uint uidOffset = 0, string? senderAddress = null) =>
         new(
             candidate.CandidateId,
             candidate.AccountId,
@@ -258,7 +276,7 @@ public sealed class OrganizationTests
             candidate.FolderUidValidity + uidValidityOffset,
             candidate.MessageUid + uidOffset,
             candidate.SenderName,
-            candidate.SenderAddress,
+            senderAddress ?? candidate.SenderAddress,
             candidate.Subject,
             candidate.ReceivedAt,
             candidate.ProposedFolder!.Value,
