@@ -151,6 +151,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
     public bool CanStartScheduledScanNow => IsAvailable
         && !IsReview
         && !IsBusy
+        && _operationCancellation is null
         && !IsAnyDialogOpen
         && !IsCustomFolderLoading
         && !IsCustomFolderSaving
