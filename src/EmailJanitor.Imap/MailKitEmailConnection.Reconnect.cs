@@ -1,22 +1,11 @@
-using System.Net.Mail;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Security.Authentication;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using MailKit;
 using MailKit.Net.Imap;
-using MailKit.Net.Proxy;
-using MailKit.Security;
-using MimeKit;
-using MimeKit.Tnef;
 using EmailJanitor.Abstractions;
 
 namespace EmailJanitor.Imap;
 
 public sealed partial class MailKitEmailConnection : IEmailConnection, IAsyncDisposable, IBasicCleaningService, IOrganizationService, IOrganizationMailboxReader
 {
-    private async Task<MailKit.Net.Imap.ImapClient> ReconnectSessionAsync(
+    private async Task<ImapClient> ReconnectSessionAsync(
         SessionRecoveryScope recoveryScope,
         string operationStage,
         string reason,
@@ -63,7 +52,7 @@ public sealed partial class MailKitEmailConnection : IEmailConnection, IAsyncDis
             _client = null;
             stale?.Dispose();
 
-            MailKit.Net.Imap.ImapClient? replacement = null;
+            ImapClient? replacement = null;
             try
             {
                 using var attempt = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -78,7 +67,7 @@ public sealed partial class MailKitEmailConnection : IEmailConnection, IAsyncDis
                 await AuthenticateClientAsync(
                         replacement,
                         request,
-                        startContinuousRecovery: false,
+                        isInitialSignIn: false,
                         attempt)
                     .ConfigureAwait(false);
                 var reconnectedClient = replacement;

@@ -62,7 +62,7 @@ public sealed partial class MailKitEmailConnection
                     ToSocketOptions(request.Endpoint.Encryption),
                     attempt.Token)
                 .ConfigureAwait(false);
-            await AuthenticateClientAsync(client, request, startContinuousRecovery: true, attempt)
+            await AuthenticateClientAsync(client, request, isInitialSignIn: true, attempt)
                 .ConfigureAwait(false);
         }
         catch (Exception exception)
@@ -169,20 +169,20 @@ public sealed partial class MailKitEmailConnection
     };
 
     /// <summary>
-    /// Signs the client in. Only the first sign-in of a session (startContinuousRecovery) may ask the user
+    /// Signs the client in. Only the first sign-in of a session (isInitialSignIn) may ask the user
     /// interactively for OAuth; the automatic reconnects of a running operation never do.
     /// </summary>
     private async Task AuthenticateClientAsync(
         ImapClient client,
         ConnectionRequest request,
-        bool startContinuousRecovery,
+        bool isInitialSignIn,
         CancellationTokenSource attempt)
     {
         var emailAddress = request.EmailAddress.Trim();
         if (request.AuthenticationMethod == EmailAuthenticationMethod.OAuth2)
         {
             // An interactive sign-in waits on the user, not the server: the connect timeout starts again after it.
-            var interactive = startContinuousRecovery && request.AllowInteractiveOAuth;
+            var interactive = isInitialSignIn && request.AllowInteractiveOAuth;
             if (interactive)
             {
                 attempt.CancelAfter(Timeout.InfiniteTimeSpan);
