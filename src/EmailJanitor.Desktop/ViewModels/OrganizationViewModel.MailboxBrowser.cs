@@ -1,7 +1,4 @@
-using System.Windows.Threading;
 using EmailJanitor.Abstractions;
-using EmailJanitor.Imap;
-using EmailJanitor.Windows;
 
 namespace EmailJanitor.Desktop.ViewModels;
 

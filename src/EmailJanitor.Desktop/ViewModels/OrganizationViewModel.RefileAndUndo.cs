@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.ExceptionServices;
-using System.Windows;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using EmailJanitor.Abstractions;
-using EmailJanitor.Desktop.Services;
 using EmailJanitor.Windows;
 
 namespace EmailJanitor.Desktop.ViewModels;

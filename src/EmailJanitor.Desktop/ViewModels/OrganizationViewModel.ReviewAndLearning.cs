@@ -1,5 +1,4 @@
 using EmailJanitor.Abstractions;
-using EmailJanitor.Desktop.Services;
 
 namespace EmailJanitor.Desktop.ViewModels;
 

@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Windows.Threading;
-using EmailJanitor.Abstractions;
-
 namespace EmailJanitor.Desktop.ViewModels;
 
 public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisposable

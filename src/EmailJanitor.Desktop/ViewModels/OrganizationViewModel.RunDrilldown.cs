@@ -1,6 +1,4 @@
 using EmailJanitor.Abstractions;
-using EmailJanitor.Desktop.Services;
-using EmailJanitor.Imap;
 
 namespace EmailJanitor.Desktop.ViewModels;
 

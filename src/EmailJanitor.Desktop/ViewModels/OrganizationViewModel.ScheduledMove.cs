@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Windows.Threading;
 using EmailJanitor.Abstractions;
 using EmailJanitor.Windows;
 
@@ -40,7 +40,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         _operationCancellation?.Dispose();
         _operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
         var dispatcherProgress = new DispatcherProgress<OrganizationMoveProgress>(
-            System.Windows.Threading.Dispatcher.CurrentDispatcher,
+            Dispatcher.CurrentDispatcher,
             ReportAuthorizedMoveProgress);
 
         try

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Text.Json;
-using System.Windows;
 using EmailJanitor.Abstractions;
-using Application = System.Windows.Application;
 
 namespace EmailJanitor.Desktop.ViewModels;
 

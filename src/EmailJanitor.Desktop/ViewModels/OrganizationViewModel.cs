@@ -1,9 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Threading;
-using System.Windows;
 using EmailJanitor.Abstractions;
 using EmailJanitor.Desktop.Services;
-using EmailJanitor.Desktop.Views;
 
 namespace EmailJanitor.Desktop.ViewModels;
 

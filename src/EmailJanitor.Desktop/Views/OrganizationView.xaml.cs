@@ -1,28 +1,12 @@
 namespace EmailJanitor.Desktop.Views {
     using EmailJanitor.Desktop.ViewModels;
     using System;
-    using System.Diagnostics;
     using System.Windows;
-    using System.Windows.Automation;
     using System.Windows.Controls;
-    using System.Windows.Controls.Primitives;
-    using System.Windows.Ink;
     using System.Windows.Input;
-    using System.Windows.Markup;
-    using System.Windows.Media.Animation;
-    using System.Windows.Media.Effects;
-    using System.Windows.Media.Media3D;
-    using System.Windows.Media.TextFormatting;
-    using System.Windows.Shell;
     
     
-    /// <summary>
-    /// OrganizationView
-    /// </summary>
-    public partial class OrganizationView : System.Windows.Controls.UserControl {
-        /// <summary>
-        /// OrganizationView
-        /// </summary>
+    public partial class OrganizationView : UserControl {
         public OrganizationView() {
             this.InitializeComponent();
         }
