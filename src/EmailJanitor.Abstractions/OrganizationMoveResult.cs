@@ -1,7 +1,7 @@
 namespace EmailJanitor.Abstractions;
 
 /// <summary>
-/// Aggregate outcome across all move operations in an ExecuteMovePlan call.
+/// Aggregate outcome across all move operations in one OrganizeAsync, EmptyFolderAsync or UndoFolderEmptyAsync call.
 /// </summary>
 public sealed record OrganizationMoveResult(
 	int Requested,

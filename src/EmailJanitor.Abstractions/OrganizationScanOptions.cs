@@ -1,7 +1,7 @@
 namespace EmailJanitor.Abstractions;
 
 /// <summary>
-/// Options passed to IOrganizationAgent.IdentifyForOrganization(). Carries
+/// Options passed to IOrganizationService.ScanForOrganizationAsync(). Carries
 /// per-call settings the caller wants applied to the scan (e.g., the daily
 /// cutoff time for the current-day protection).
 /// </summary>

@@ -31,7 +31,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            var values = new Dictionary<string, KnownCompanySenderIdentity>(
+            var identitiesByAddress = new Dictionary<string, KnownCompanySenderIdentity>(
                 await ReadCoreAsync(cancellationToken, forUpdate: true).ConfigureAwait(false), StringComparer.OrdinalIgnoreCase);
             foreach (var identity in identities)
             {
@@ -39,7 +39,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
                 if (normalized.Length == 0 || string.IsNullOrWhiteSpace(identity.CompanyName) ||
                     string.IsNullOrWhiteSpace(identity.BrandFamilyName) || string.IsNullOrWhiteSpace(identity.BusinessLine))
                     continue;
-                values[normalized] = identity with
+                identitiesByAddress[normalized] = identity with
                 {
                     SenderAddress = normalized,
                     CompanyName = identity.CompanyName.Trim(),
@@ -55,7 +55,7 @@ public sealed class LocalKnownCompanySenderIdentityStore : IKnownCompanySenderId
             var document = new SenderIdentityStoreDocument
             {
                 SchemaVersion = 1,
-                Senders = values.Values.OrderBy(identity => identity.SenderAddress, StringComparer.OrdinalIgnoreCase).ToList()
+                Senders = identitiesByAddress.Values.OrderBy(identity => identity.SenderAddress, StringComparer.OrdinalIgnoreCase).ToList()
             };
             var temporaryPath = _storePath + ".tmp";
             await using (var stream = new FileStream(temporaryPath, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))

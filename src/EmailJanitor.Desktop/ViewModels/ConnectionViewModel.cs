@@ -957,8 +957,8 @@ public sealed class ConnectionViewModel : ObservableObject, IAsyncDisposable
 
         if (current == OrganizationUiState.Review)
         {
-            var review = _emailConnection.CurrentAccount?.EmailAddress ?? "the current account";
-            OrganizationQueueStatus = $"Account {_organizationQueuePosition:N0} of {_organizationAccountQueue.Count:N0}: review {review}. The next selected account starts after this review is completed or cancelled.";
+            var reviewEmail = _emailConnection.CurrentAccount?.EmailAddress ?? "the current account";
+            OrganizationQueueStatus = $"Account {_organizationQueuePosition:N0} of {_organizationAccountQueue.Count:N0}: review {reviewEmail}. The next selected account starts after this review is completed or cancelled.";
             return;
         }
 

@@ -456,7 +456,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         OnPropertyChanged(nameof(IsInboxRemainderMessageDetailUnavailable));
     }
 
-    private string BuildInboxRemainderDetail(OrganizationInboxRemainderSummary summary)
+    private string BuildInboxRemainderDetail(OrganizationInboxRemainderSummary? summary)
     {
         if (summary is null || summary.ServerVisibleRemaining == 0)
         {

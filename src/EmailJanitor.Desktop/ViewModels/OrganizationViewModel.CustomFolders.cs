@@ -26,7 +26,7 @@ public sealed partial class OrganizationViewModel
             IReadOnlyList<string> names =
                 await _customFolderStore.LoadAsync(account.AccountId, _lifetime.Token);
 
-            if (!IsCurrentFolderLoad(account, loadVersion))
+            if (!IsCurrentCustomFolderLoad(account, loadVersion))
             {
                 return;
             }
@@ -39,7 +39,7 @@ public sealed partial class OrganizationViewModel
         }
         catch
         {
-            if (IsCurrentFolderLoad(account, loadVersion))
+            if (IsCurrentCustomFolderLoad(account, loadVersion))
             {
                 SetCustomFolderStatus(
                     "Saved custom folders could not be loaded. The default folders are still available.",
@@ -48,14 +48,14 @@ public sealed partial class OrganizationViewModel
         }
         finally
         {
-            if (IsCurrentFolderLoad(account, loadVersion))
+            if (IsCurrentCustomFolderLoad(account, loadVersion))
             {
                 IsCustomFolderLoading = false;
             }
         }
     }
 
-    private bool IsCurrentFolderLoad(ConnectedAccountContext account, int loadVersion)
+    private bool IsCurrentCustomFolderLoad(ConnectedAccountContext account, int loadVersion)
         => loadVersion == _customFolderLoadVersion
             && Account is not null
             && Account.SessionId == account.SessionId;

@@ -116,7 +116,7 @@ public sealed partial class OrganizationViewModel
 
         if (State == OrganizationUiState.Review)
         {
-            ScheduledAuthorizedMoveOutcome movedAuthorizedMail =
+            ScheduledAuthorizedMoveOutcome authorizedMoveOutcome =
                 await ExecuteScheduledAuthorizedMoveAsync().ConfigureAwait(true);
             if (Account is null || Account.SessionId != scanAccount.SessionId)
             {
@@ -124,11 +124,11 @@ public sealed partial class OrganizationViewModel
             }
             if (State == OrganizationUiState.Review)
             {
-                return movedAuthorizedMail.Moved > 0
+                return authorizedMoveOutcome.Moved > 0
                     ? ScheduledOrganizationScanResult.AuthorizedMovesCompleted
                     : ScheduledOrganizationScanResult.ReviewReady;
             }
-            if (State == OrganizationUiState.Completed && movedAuthorizedMail.Moved > 0)
+            if (State == OrganizationUiState.Completed && authorizedMoveOutcome.Moved > 0)
             {
                 return ScheduledOrganizationScanResult.AuthorizedMovesCompleted;
             }

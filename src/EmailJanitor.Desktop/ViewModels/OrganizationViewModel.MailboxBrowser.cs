@@ -35,7 +35,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             {
                 MailboxFolders.Add(new OrganizationMailboxFolderViewModel(folder));
             }
-            var selected = MailboxFolders.FirstOrDefault(folder =>
+            SelectedMailboxFolder = MailboxFolders.FirstOrDefault(folder =>
                 !string.IsNullOrWhiteSpace(previouslySelectedId) &&
                 string.Equals(
                     folder.FolderId,
@@ -43,7 +43,6 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
                     StringComparison.OrdinalIgnoreCase))
                 ?? MailboxFolders.FirstOrDefault(folder => folder.IsInbox)
                 ?? MailboxFolders.FirstOrDefault();
-            SelectedMailboxFolder = selected;
             if (SelectedMailboxFolder is null)
             {
                 ClearLoadedMailboxFolder();
@@ -515,7 +514,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
         string FolderFullName,
         string DisplayName);
 
-    private sealed partial record OrganizationUndoGroupKey(
+    private sealed record OrganizationUndoGroupKey(
         string SourceFolderFullName,
         uint SourceUidValidity,
         string RestoreFolderFullName,

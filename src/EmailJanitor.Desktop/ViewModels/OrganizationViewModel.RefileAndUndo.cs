@@ -79,10 +79,9 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
             else
             {
                 var notMoved = Math.Max(0, selectedMessages.Length - result.Moved);
-                var failureMessage = result.Moved <= 0
+                RefileStatus = result.Moved <= 0
                     ? BuildRefileFailureMessage(result.FailureKind)
                     : $"{result.Moved:N0} of {selectedMessages.Length:N0} selected messages were moved to {destination.DisplayName}. {notMoved:N0} {(notMoved == 1 ? "message was" : "messages were")} not reported as corrected.";
-                RefileStatus = failureMessage;
                 IsRefileStatusError = true;
             }
 

@@ -317,7 +317,7 @@ public sealed partial class OrganizationViewModel : ObservableObject, IAsyncDisp
 
     public string CurrentDayProtectionCardDescription =>
         IsCurrentDayProtectionEnabled
-            ? $"Mail received after this time is treated as next-day email and will stay in Inbox until the following organization run."
+            ? "Mail received after this time is treated as next-day email and will stay in Inbox until the following organization run."
             : "Current-day protection is off. Eligible mail is no longer held back until you save a time other than 12:00 AM.";
 
     public string OrganizationPlanIntroText =>

@@ -13,7 +13,7 @@ public sealed record ProFolderOption
     }
 
     public static ProFolderOption Trash { get; } =
-        new((ProFolder?)null, "Trash", isCustom: false, isTrash: true);
+        new(null, "Trash", isCustom: false, isTrash: true);
 
     public ProFolder? Value { get; }
     public string DisplayName { get; }
@@ -32,7 +32,7 @@ public sealed record ProFolderOption
         {
             throw new ArgumentException(error, nameof(folderName));
         }
-        return new ProFolderOption((ProFolder?)null, normalized!, true, false);
+        return new ProFolderOption(null, normalized, true, false);
     }
 
     public OrganizationMoveRequest CreateMoveRequest(
